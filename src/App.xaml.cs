@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace UniversalDeviceApplication {
+    public partial class App : Application {
+    }
+}

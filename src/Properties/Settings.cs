@@ -130,5 +130,17 @@ namespace UniversalDeviceApplication.Properties {
                 this["myDiscoveryGridColumns"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0,0")]
+        public string myGeoLocation {
+            get {
+                return ((string)(this["myGeoLocation"]));
+            }
+            set {
+                this["myGeoLocation"] = value;
+            }
+        }
     }
 }

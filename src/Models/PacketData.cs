@@ -13,6 +13,54 @@ namespace UniversalDeviceApplication.Models
     {
     }
 
+    /// <summary>
+    /// The P_TYPE of a packet. An acknowledge is P_TYPE 1, as NetworkComm sends it.
+    /// </summary>
+    public enum PacketTypes : short
+    {
+        CMD_NAK = 0,
+        CMD_ACK = 1,
+        DISCOVERY = 2,
+        DISC_RPLY = 3,
+        CONFIGURATION = 4,
+        STATUS = 5,
+        COMMAND = 6,
+        AUTH = 8,
+        KEY = 9,
+        MESSAGE = 10
+    }
+
+    /// <summary>
+    /// The CMD of a command packet. A firmware file goes with the update command.
+    /// </summary>
+    public enum CommandsCodes : ushort
+    {
+        CMD_REBOOT = 1,
+        CMD_SET_USERPASS = 2,
+        CMD_ENABLE_DISABLE = 3,
+        CMD_LOGIN = 4,
+        CMD_LOGOUT = 5,
+        CMD_UPDATE = 6,
+        FIRMWARE_UPDATE = CMD_UPDATE,
+        CMD_SET_TIME = 7,
+        CMD_SET_TIMEZONE = 8,
+        SP2_MUTUAL_CONFIG = 9,
+        CMD_CLEAR_USERPINS = 10,
+        ENTRY_STATION_LEFT_IMAGE = 11,
+        ENTRY_STATION_RIGHT_IMAGE = 12,
+        CMD_SNAPSHOT_DOWNLOAD = 13,
+        CMD_SPEAKERCALIBRATION = 14,
+        CMD_SPEAKERCALIBRATION_A = 15,
+        CMD_SPEAKERCALIBRATION_B = 16,
+        CMD_FACTORYRESET = 17,
+        CMD_CREATE_CSR = 18,
+        CERTIFICATE_UPLOAD = 19,
+        CMD_DUMP_LOGS = 20,
+        UPLOAD_WAV_FILE = 21,
+        CMD_FIRMWARE_UPDATE_REQUEST = 22,
+        CMD_SP2_LOCATE = 23
+    }
+
     public class JsonIgnoreSerializationAttribute : Attribute { }
 
     /// <summary>
@@ -127,6 +175,18 @@ namespace UniversalDeviceApplication.Models
         public int Time { get; set; }
         public string Region { get; set; }
         public string Zone { get; set; }
+        public string Filename { get; set; }
+        public bool CheckFileExists { get; set; }
+        public string CompanyName { get; set; }
+        public string CompanyDivision { get; set; }
+        public string Country { get; set; }
+        public string State { get; set; }
+        public string Locality { get; set; }
+        public string DomainName1 { get; set; }
+        public string DomainName2 { get; set; }
+        public string DomainName3 { get; set; }
+        public string DomainName4 { get; set; }
+        public string CertIPaddress { get; set; }
     }
     //AUTH Packet
     public class AuthPacket

@@ -142,5 +142,21 @@ namespace UniversalDeviceApplication.Properties {
                 this["myGeoLocation"] = value;
             }
         }
+        
+        /// <summary>
+        /// The group the discovery packet is sent to. Pointing it at a loopback address lets a
+        /// device stand-in on this machine answer.
+        /// </summary>
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("239.105.112.73")]
+        public string myDiscoveryAddress {
+            get {
+                return ((string)(this["myDiscoveryAddress"]));
+            }
+            set {
+                this["myDiscoveryAddress"] = value;
+            }
+        }
     }
 }

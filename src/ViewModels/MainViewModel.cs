@@ -36,7 +36,7 @@ namespace UniversalDeviceApplication.ViewModels
         }
     }
 
-    internal class MulticastUdpClientDebug
+    internal class MulticastUdpClient
     {
         //
         // This class represents the UDPMulticast client that can be used to send and receive multicast messages.
@@ -129,7 +129,7 @@ namespace UniversalDeviceApplication.ViewModels
         }
 
         // class constructor
-        public MulticastUdpClientDebug(IPAddress multicastIPaddress, int port, IPAddress localIPaddress = null)
+        public MulticastUdpClient(IPAddress multicastIPaddress, int port, IPAddress localIPaddress = null)
         {
             try
             {
@@ -255,6 +255,7 @@ namespace UniversalDeviceApplication.ViewModels
 
                     buffer = _udpclient.EndReceive(ar, ref _messageReceived); // get the bytes sent to me within the ip and port constraints
                     _udpclient.BeginReceive(new AsyncCallback(ReceivedCallback), null);
+                    UdpMessageReceived?.Invoke(this, new UdpMessageReceivedEventArgs { Buffer = buffer });
                 }
             }
             catch (Exception) { }

@@ -2,8 +2,10 @@ using Newtonsoft.Json;
 using SimpleTCP;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -28,7 +30,7 @@ namespace UniversalDeviceApplication.ViewModels
 
         public ErrorReport ErrorFile;
 
-        private string DiscoveryIPaddress = "239.105.112.73";
+        private string DiscoveryIPaddress = Properties.Settings.Default.myDiscoveryAddress;
 
         public bool UserAbortFileTransfer = false;
 
@@ -67,7 +69,19 @@ namespace UniversalDeviceApplication.ViewModels
 
         int serverSocketPort = -1;
 
-        string UpdateFilePath = "";
+        public string UpdateFilePath = "";
+
+        public NetworkInterface currentNIC;
+
+        //Size and checksum of the file the device is about to send, from its command reply
+        public int DownloadFileSize;
+        public long DownloadFileCSUM;
+
+        //File transfer tuning: bytes per write, microseconds to wait after each write, and
+        //0 for asynchronous or 1 for synchronous writes
+        public int BUFFER_SIZE = (int)Math.Pow(2, 19);
+        public int WRITE_DELAY = 0;
+        public int UPDATE_METHOD = 0;
 
         static private string response = string.Empty;
 
@@ -117,12 +131,18 @@ namespace UniversalDeviceApplication.ViewModels
             }
 
             //Notify subscribers that the a timeout has occured
-            OnUpdateProgress(-111, -111);
+            OnUpdateProgress(-111, -111, 0);
         }
 
 
         public delegate void SocketConnectionStatus(bool IsSocketConnected);
         public event SocketConnectionStatus OnSocketConnectionStatus;
+
+        public delegate void UDPSocketConnectionStatus(bool IsSocketConnected, string Message = "");
+        public event UDPSocketConnectionStatus OnUDPSocketConnectionStatus;
+
+        public delegate void CustomDebugger(string DebugMessage, int DebugLevel = 1);
+        public event CustomDebugger OnCustomDebugger;
 
         #region DispatcherTimer_Tick
 
@@ -242,6 +262,31 @@ namespace UniversalDeviceApplication.ViewModels
                 udpClientWrapper.SendMulticast(DiscoveryPacketObfuscated);
 
                 discoveryPacket = null;
+            }
+            catch (Exception ex)
+            {
+                OnUDPSocketConnectionStatus?.Invoke(false, ex.Message);
+                await ErrorFile.ErrorCollection(ex);
+            }
+        }
+
+        //*****************************************************************
+        // Broadcast a debug line as a message packet on the discovery group
+        //*****************************************************************
+        public async Task SendDebugMessage(string DebugMessage)
+        {
+            try
+            {
+                if (udpClientWrapper != null)
+                {
+                    MessagePacket messagePacket = new MessagePacket();
+                    messagePacket.P_TYPE = (short)PacketTypes.MESSAGE;
+                    messagePacket.P_DATA = new MessageData();
+                    messagePacket.P_DATA.Title = "DEBUG";
+                    messagePacket.P_DATA.Message = DebugMessage;
+
+                    udpClientWrapper.SendMulticast(ObfuscateJsonString(JsonConvert.SerializeObject(messagePacket), false));
+                }
             }
             catch (Exception ex)
             {
@@ -583,10 +628,11 @@ namespace UniversalDeviceApplication.ViewModels
                         i++;
                     }
 
-                    if ((tempLength + actualLenth) == this.CompletePacketLength)
+                    if ((tempLength + actualLenth) >= this.CompletePacketLength)
                     {
-                        //WE HAVE IT 
+                        //WE HAVE IT, the stored bytes start with the packet's header
                         this.IsPacketFragmented = false;
+                        await ProcessStreamData(FullData);
                         return;
                     }
                     else if (this.CompletePacketLength - i> 0)
@@ -621,7 +667,7 @@ namespace UniversalDeviceApplication.ViewModels
 
                     byte[] TempHolderBytes = CreateSpecialByteArray(messageLength);
                     i = 0;
-                    for (int j = 0; j < TempHolderBytes.Length; j++)
+                    for (int j = 0; j < TempHolderBytes.Length && j + TempMesgByte.Length + 2 < max; j++)
                     {
                         TempHolderBytes[j] = DataStream[j + TempMesgByte.Length + 2];
                         i++;
@@ -671,18 +717,11 @@ namespace UniversalDeviceApplication.ViewModels
                     }
                     else
                     {
-                        //Still waiting for more packets
+                        //Still waiting for more packets, keep this read with its header until the rest arrives
                         this.IsPacketFragmented = true;
-                        this.IsLeftOverBytesYet = true;
-                        this.CompletePacketLength = messageLength;
-                        this.TempBuffer = CreateSpecialByteArray(messageLength - i);
-
-                        for (int j = 0; j < messageLength - i; i++, j++)
-                        {
-                            this.TempBuffer[j] = DataStream[i + TempMesgByte.Length + 2];
-                        }
-                        int k = i;
-                        int Remaining = DataStream.Length;
+                        this.IsLeftOverBytesYet = false;
+                        this.CompletePacketLength = messageLength + TempMesgByte.Length + 2;
+                        this.TempBuffer = DataStream;
                     }
                 }
             }
@@ -1239,6 +1278,107 @@ namespace UniversalDeviceApplication.ViewModels
 
         }
 
+        /// <summary>
+        /// Sends one command packet, built the way DeviceReset builds its own.
+        /// </summary>
+        private async Task SendCommand(int CmdNum, CommandDataSettings commandDataSettings)
+        {
+            try
+            {
+                CommandPacket commandPacket = new CommandPacket();
+                commandPacket.P_DATA = new CommandData();
+                commandPacket.P_DATA.CMD = CmdNum;
+                commandPacket.P_DATA.CMD_DATA = commandDataSettings;
+
+                _PackIDValue = _PackIDValue + 1;
+                commandPacket.PID = _PackIDValue;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
+
+                byte[] Payload = ObfuscateJsonString(JsonConvert.SerializeObject(commandPacket), false);
+
+                if (ValidateTcpConnection())
+                {
+                    client.Write(Payload);
+                    OnCustomDebugger?.Invoke("COMMAND [" + CmdNum.ToString() + "] sent.", 2);
+                }
+            }
+            catch (Exception ex)
+            {
+                await ErrorFile.ErrorCollection(ex);
+            }
+        }
+
+        public async Task ClearUserPins()
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_CLEAR_USERPINS, new CommandDataSettings());
+        }
+
+        public async Task Sp2LocateCmd()
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_SP2_LOCATE, new CommandDataSettings());
+        }
+
+        /// <summary>
+        /// Asks an SP2 device for the official update file name of this firmware version; the
+        /// device answers with a command packet that carries it in Filename.
+        /// </summary>
+        public async Task Sp2FirmwareUpdateRequest(string firmwareVersion)
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_FIRMWARE_UPDATE_REQUEST, new CommandDataSettings { Filename = firmwareVersion });
+        }
+
+        /// <summary>
+        /// CMD is the calibration command itself (plain, [A] or [B]).
+        /// </summary>
+        public async Task SpeakerCalibration(int CMD)
+        {
+            await SendCommand(CMD, new CommandDataSettings());
+        }
+
+        public async Task FactoryReset()
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_FACTORYRESET, new CommandDataSettings());
+        }
+
+        /// <summary>
+        /// The device answers a download command with a command packet carrying the size and
+        /// checksum of the file it will send, both 0 when it has none.
+        /// </summary>
+        public async Task InitSnapshotDownloadSequence()
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_SNAPSHOT_DOWNLOAD, new CommandDataSettings());
+        }
+
+        public async Task InitDiagnosticLogsDownloadSequence()
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_DUMP_LOGS, new CommandDataSettings());
+        }
+
+        public async Task InitCreateCsrSequence(string CompanyName, string CompanyDivision, string Country, string State, string Locality, string DomainName1, string DomainName2, string DomainName3, string DomainName4, string CertIPaddress)
+        {
+            CommandDataSettings commandDataSettings = new CommandDataSettings();
+            commandDataSettings.CompanyName = CompanyName;
+            commandDataSettings.CompanyDivision = CompanyDivision;
+            commandDataSettings.Country = Country;
+            commandDataSettings.State = State;
+            commandDataSettings.Locality = Locality;
+            commandDataSettings.DomainName1 = DomainName1;
+            commandDataSettings.DomainName2 = DomainName2;
+            commandDataSettings.DomainName3 = DomainName3;
+            commandDataSettings.DomainName4 = DomainName4;
+            commandDataSettings.CertIPaddress = CertIPaddress;
+
+            await SendCommand((ushort)CommandsCodes.CMD_CREATE_CSR, commandDataSettings);
+        }
+
+        /// <summary>
+        /// Asks whether a CSR file is on the device; the answer comes back in CheckFileExists.
+        /// </summary>
+        public async Task InitCheckForCsrFile()
+        {
+            await SendCommand((ushort)CommandsCodes.CMD_CREATE_CSR, new CommandDataSettings { CheckFileExists = true });
+        }
+
         public bool ValidateTcpConnection()
         {
             bool IsUserAuthenticated = true;
@@ -1275,7 +1415,7 @@ namespace UniversalDeviceApplication.ViewModels
 
         #region RSYNC
 
-        public delegate void UpdateProgress(long position, long total);
+        public delegate void UpdateProgress(long position, long total, double avgwritespeed);
         public event UpdateProgress OnUpdateProgress;
 
         private async Task CreateNewListener()
@@ -1300,7 +1440,7 @@ namespace UniversalDeviceApplication.ViewModels
             }
         }
 
-        public async Task StartUpdateFileServer(string FilePath, int CmdNum)
+        public async Task StartUpdateFileServer(string FilePath, int CmdNum, bool IsDownload = false)
         {
             try
             {
@@ -1311,8 +1451,17 @@ namespace UniversalDeviceApplication.ViewModels
 
                 await CreateNewListener();
 
-                //send update command to device
-                await InitUpdateSequence(this.serverSocketPort, CmdNum);
+                OnCustomDebugger?.Invoke("File transfer port " + this.serverSocketPort + (currentNIC != null ? " on " + currentNIC.Name : "") + " opened.", 2);
+
+                //send update command to device, or for a download tell it where to send the file
+                if (IsDownload)
+                {
+                    await SendCommand(CmdNum, new CommandDataSettings { IPaddress = this.LocalNetworkIPAddress, Port = this.serverSocketPort });
+                }
+                else
+                {
+                    await InitUpdateSequence(this.serverSocketPort, CmdNum);
+                }
 
                 //Set a timeout, (for update to quickly return -111/-111
                 FileTransferTimeout.IsEnabled = true;
@@ -1329,8 +1478,8 @@ namespace UniversalDeviceApplication.ViewModels
                     FileTransferTimeout.Stop();
                     FileTransferTimeout.IsEnabled = false;
 
-                    //Handle sending the client the file
-                    await HandleClientRequest();
+                    //Handle sending the client the file, or receiving it
+                    await HandleClientRequest(IsDownload);
 
                 }
 
@@ -1344,36 +1493,69 @@ namespace UniversalDeviceApplication.ViewModels
             }
         }
 
-        private async Task HandleClientRequest()
+        public async Task StartSnapShotDownload(string path, string deviceName)
+        {
+            await StartUpdateFileServer(Path.Combine(path, deviceName + "_Snapshots.zip"), (ushort)CommandsCodes.CMD_SNAPSHOT_DOWNLOAD, true);
+        }
+
+        public async Task StartDiagnosticLogsDownload(string path, string deviceName)
+        {
+            await StartUpdateFileServer(Path.Combine(path, deviceName + "_DiagnosticLogs.zip"), (ushort)CommandsCodes.CMD_DUMP_LOGS, true);
+        }
+
+        public async Task StartCsrFileDownload(string path, string deviceName)
+        {
+            await StartUpdateFileServer(Path.Combine(path, deviceName + ".csr"), (ushort)CommandsCodes.CMD_CREATE_CSR, true);
+        }
+
+        private async Task HandleClientRequest(bool IsDownload = false)
         {
             try
             {
                 int ChunkCounter = 0;
+                Stopwatch writeTimer = new Stopwatch();
                 using (NetworkStream networkStream = clientSocket.GetStream())
                 {
-                    using (Stream sourceStream = new FileStream(this.UpdateFilePath, FileMode.Open, FileAccess.Read))
+                    using (Stream fileStream = IsDownload ? new FileStream(this.UpdateFilePath, FileMode.Create, FileAccess.Write) : new FileStream(this.UpdateFilePath, FileMode.Open, FileAccess.Read))
                     {
-                        int test = (int)Math.Pow(2, 19);
-                        byte[] buffer = new byte[test];
+                        //An upload reads the file and writes to the device, a download the other way
+                        Stream sourceStream = IsDownload ? (Stream)networkStream : fileStream;
+                        Stream targetStream = IsDownload ? fileStream : (Stream)networkStream;
+                        long total = IsDownload ? this.DownloadFileSize : fileStream.Length;
+                        byte[] buffer = new byte[BUFFER_SIZE];
 
                         int bytesRead;
                         while ((bytesRead = await sourceStream.ReadAsync(buffer, 0, buffer.Length)) != 0 && this.UserAbortFileTransfer == false)
                         {
-                            await networkStream.WriteAsync(buffer, 0, bytesRead);
-                            this.OnUpdateProgress(sourceStream.Position, sourceStream.Length);
+                            writeTimer.Start();
+                            if (UPDATE_METHOD == 1)
+                            {
+                                targetStream.Write(buffer, 0, bytesRead);
+                            }
+                            else
+                            {
+                                await targetStream.WriteAsync(buffer, 0, bytesRead);
+                            }
+                            writeTimer.Stop();
                             ChunkCounter++;
+                            //Average microseconds per write
+                            this.OnUpdateProgress(fileStream.Position, total, writeTimer.Elapsed.TotalMilliseconds * 1000 / ChunkCounter);
+                            if (WRITE_DELAY > 0)
+                            {
+                                await Task.Delay(TimeSpan.FromTicks(WRITE_DELAY * TimeSpan.TicksPerMillisecond / 1000));
+                            }
                         }
 
                         if (this.UserAbortFileTransfer == true)
                         {
-                            this.OnUpdateProgress(-1, -1);
+                            this.OnUpdateProgress(-1, -1, 0);
                         }else
                         {
-                            this.OnUpdateProgress(0, 0);
+                            this.OnUpdateProgress(0, 0, 0);
                         }
                         
-                        sourceStream.Close();
-                        sourceStream.Dispose();
+                        fileStream.Close();
+                        fileStream.Dispose();
                     }
 
                     networkStream.Close();
@@ -1387,7 +1569,7 @@ namespace UniversalDeviceApplication.ViewModels
             }
             catch (Exception ex)
             {
-                this.OnUpdateProgress(-999, -999);
+                this.OnUpdateProgress(-999, -999, 0);
                 this.ErrorFile.ErrorCollection(ex);
             }
         }

@@ -158,5 +158,125 @@ namespace UniversalDeviceApplication.Properties {
                 this["myDiscoveryAddress"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int myDeviceDisplayName {
+            get {
+                return ((int)(this["myDeviceDisplayName"]));
+            }
+            set {
+                this["myDeviceDisplayName"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int myDeviceDisplayOrder {
+            get {
+                return ((int)(this["myDeviceDisplayOrder"]));
+            }
+            set {
+                this["myDeviceDisplayOrder"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1")]
+        public int myAutoDiscoveryInterval {
+            get {
+                return ((int)(this["myAutoDiscoveryInterval"]));
+            }
+            set {
+                this["myAutoDiscoveryInterval"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int myDeviceGridColumnSetting {
+            get {
+                return ((int)(this["myDeviceGridColumnSetting"]));
+            }
+            set {
+                this["myDeviceGridColumnSetting"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public int myDebugLevel {
+            get {
+                return ((int)(this["myDebugLevel"]));
+            }
+            set {
+                this["myDebugLevel"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("20")]
+        public double myDeviceUnavailableThreshold {
+            get {
+                return ((double)(this["myDeviceUnavailableThreshold"]));
+            }
+            set {
+                this["myDeviceUnavailableThreshold"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("15")]
+        public double myInactivityTimeout {
+            get {
+                return ((double)(this["myInactivityTimeout"]));
+            }
+            set {
+                this["myInactivityTimeout"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool myAllowAppUpdateChecking {
+            get {
+                return ((bool)(this["myAllowAppUpdateChecking"]));
+            }
+            set {
+                this["myAllowAppUpdateChecking"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        public bool myMultiSiteMode {
+            get {
+                return ((bool)(this["myMultiSiteMode"]));
+            }
+            set {
+                this["myMultiSiteMode"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0")]
+        public string mySiteViewType {
+            get {
+                return ((string)(this["mySiteViewType"]));
+            }
+            set {
+                this["mySiteViewType"] = value;
+            }
+        }
     }
 }

@@ -3303,7 +3303,7 @@ namespace UniversalDeviceApplication.ViewModels
 
                             OnReceiveDiscoveryReply.Invoke(discoveryReplyData);
 
-                            DiscoveredDevices.Clear();
+                            await InsertNewDeviceFound(discoveryReplyData);
                         }
                         discoveryReplyData = null;
                         break;

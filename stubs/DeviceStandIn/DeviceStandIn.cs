@@ -51,6 +51,11 @@ namespace DeviceStandIn
 
         public DeviceSettings Settings { get; }
 
+        /// <summary>
+        /// Every command received, in order.
+        /// </summary>
+        public List<CommandData> Commands { get; } = new List<CommandData>();
+
         public void Start()
         {
             Directory.CreateDirectory(Settings.FilesFolder);
@@ -144,6 +149,10 @@ namespace DeviceStandIn
 
             CommandData command = packet["P_DATA"].ToObject<CommandData>();
             CommandDataSettings data = command.CMD_DATA ?? new CommandDataSettings();
+            lock (Commands)
+            {
+                Commands.Add(command);
+            }
             switch ((CommandsCodes)command.CMD)
             {
                 case CommandsCodes.CMD_LOGIN:

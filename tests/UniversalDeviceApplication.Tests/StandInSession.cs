@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DeviceStandIn;
 using Newtonsoft.Json;
@@ -28,16 +29,36 @@ namespace UniversalDeviceApplication.Tests
 
         public StandInSession()
         {
-            DeviceSettings settings = JsonConvert.DeserializeObject<DeviceSettings>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device.json")));
-            settings.FilesFolder = Path.Combine(Folder, "device");
-            Device = new Device(settings);
-            Device.Start();
-
-            Properties.Settings.Default.myDiscoveryAddress = settings.DiscoveryAddress;
+            Device = StartDevice(Folder);
             Comm = new NetworkComm();
-            Comm.LocalNetworkIPAddress = "127.0.0.1";
+            Comm.LocalNetworkIPAddress = NextLocalAddress();
             Comm.OnDataRecived += data => { lock (Packets) { Packets.Add(data); } };
             Comm.OnUpdateProgress += (position, total, speed) => { lock (Progress) { Progress.Add(new[] { position, total }); } };
+        }
+
+        private static int lastAddress;
+
+        /// <summary>
+        /// A loopback address of its own for each session's network interface: a discovery
+        /// socket joined to a loopback "group" cannot drop it, so it stays open after its session.
+        /// </summary>
+        public static string NextLocalAddress()
+        {
+            return "127.0.1." + Interlocked.Increment(ref lastAddress);
+        }
+
+        /// <summary>
+        /// Starts the stand-in with its own settings file, its files under the given folder, and
+        /// points the program's discovery setting at it.
+        /// </summary>
+        public static Device StartDevice(string folder)
+        {
+            DeviceSettings settings = JsonConvert.DeserializeObject<DeviceSettings>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "device.json")));
+            settings.FilesFolder = Path.Combine(folder, "device");
+            Device device = new Device(settings);
+            device.Start();
+            Properties.Settings.Default.myDiscoveryAddress = settings.DiscoveryAddress;
+            return device;
         }
 
         public async Task<JObject> WaitForPacket(PacketTypes type, Func<JObject, bool> match = null)

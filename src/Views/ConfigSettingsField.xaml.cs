@@ -179,9 +179,8 @@ namespace UniversalDeviceApplication.Views
             }
             if (DatatypeSetting == 3 || DatatypeSetting == 4)
             {
-                // ValueSetting must not be null for types 3, 4, 5, 6, 10 and 11, because Length or
-                // Split is called on it.
-                if (ValueSetting.Length > 0 && Int32.TryParse(ValueSetting, out IntTemp) == true)
+                // A null ValueSetting counts as empty, except for type 10, which splits it.
+                if (!string.IsNullOrEmpty(ValueSetting) && Int32.TryParse(ValueSetting, out IntTemp) == true)
                 {
                     ValueInt = IntTemp;
                 }
@@ -193,11 +192,11 @@ namespace UniversalDeviceApplication.Views
                 ucValue3.StringFormat = "X1";
                 ucValue3.InterceptManualEnter = false;
             }
-            if (DatatypeSetting == 5 && ValueSetting.Length > 0)
+            if (DatatypeSetting == 5 && !string.IsNullOrEmpty(ValueSetting))
             {
                 ucValue5a.Password = ValueSetting;
             }
-            if (DatatypeSetting == 6 && ValueSetting.Length > 0)
+            if (DatatypeSetting == 6 && !string.IsNullOrEmpty(ValueSetting))
             {
                 // The expected format is "HH:mm - HH:mm", as written by the time-range LostFocus
                 // handlers. The offsets 0/3 and 8/11 pick the hours and minutes, so "08:30 -
@@ -266,7 +265,7 @@ namespace UniversalDeviceApplication.Views
             {
                 // Parsing uses the current culture. Text that fails to parse leaves ValueDouble as
                 // it was.
-                if (ValueSetting.Length > 0 && Double.TryParse(ValueSetting, out DoubleTemp) == true)
+                if (!string.IsNullOrEmpty(ValueSetting) && Double.TryParse(ValueSetting, out DoubleTemp) == true)
                 {
                     ValueDouble = DoubleTemp;
                 }
@@ -370,13 +369,13 @@ namespace UniversalDeviceApplication.Views
         #region "Support"
         /// <summary>
         /// Returns the index of the last item whose Value equals ValueText. Returns -1 for a null
-        /// or empty list, or for empty text. A null ValueText throws.
+        /// or empty list, or for null or empty text.
         /// </summary>
         private int ListValue2Index(ObservableCollection<ConfigSettingsList> ListArray, string ValueText)
         {
             int retVal = -1;
             int index = 0;
-            if (ListArray != null && ListArray.Count > 0 && ValueText.Length > 0)
+            if (ListArray != null && ListArray.Count > 0 && !string.IsNullOrEmpty(ValueText))
             {
                 foreach (ConfigSettingsList lv in ListArray)
                 {
@@ -437,12 +436,12 @@ namespace UniversalDeviceApplication.Views
         }
         /// <summary>
         /// Runs on Loaded and on LostFocus, not on every keystroke, although ValueSetting itself
-        /// updates per keystroke. A null or empty pattern counts as valid.
+        /// updates per keystroke. A null or empty pattern, or empty text, counts as valid.
         /// </summary>
         private void FieldValidationTextBox(object sender, RoutedEventArgs e)
         {
             System.Windows.Controls.TextBox t = (System.Windows.Controls.TextBox)sender;
-            if (ValidateSetting != null && ValidateSetting.Length > 0)
+            if (ValidateSetting != null && ValidateSetting.Length > 0 && t.Text.Length > 0)
             {
                 // The match is case-insensitive. An unanchored pattern such as \d+ also accepts
                 // "a1". An invalid pattern throws ArgumentException here.

@@ -16,16 +16,11 @@ using System.Windows.Media.Animation;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using GALVONIX_Device_Applications.Views;
 using System.Windows.Threading;
 using System.Windows.Media;
-using UniversalDeviceApplication.Views.DeviceHandlers;
 using System.Windows.Shell;
-using GALVONIX_Device_Applications.Code;
-using GALVONIX_Device_Applications;
 using System.Xml.Serialization;
 using LibVLCSharp.Shared;
-using LibVLCSharp.WPF;
 
 namespace UniversalDeviceApplication.Views
 {
@@ -267,7 +262,7 @@ namespace UniversalDeviceApplication.Views
                     // The dialog title chooses the action, so these literals must match the titles
                     // set when the dialog is opened. A title that matches none of them still
                     // closes the dialog.
-                    if (ManageFolderDialogTitle.Text == "Add New Folder")
+                    if (ManageFolderDialogTitle.Text == "Create New Folder")
                     {
                         SiteObject newSiteObject = new SiteObject
                         {

@@ -11,8 +11,6 @@ using MahApps.Metro.Controls.Dialogs;
 using System.Windows.Media;
 using LibVLCSharp.Shared;
 using Newtonsoft.Json;
-using NdefLibrary.Ndef;
-using MiFare;
 using System.Windows.Media.Animation;
 using System.Collections.Generic;
 using UniversalDeviceApplication.Models;

@@ -4,8 +4,6 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using MaterialDesignThemes.Wpf;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Shell;
-using NdefLibrary.Ndef;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
@@ -19,7 +17,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using UniversalDeviceApplication.ViewModels;
-using UniversalDeviceApplication.Views.Controls;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace UniversalDeviceApplication.Views

@@ -2,7 +2,6 @@ using LibVLCSharp.Shared;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using NdefLibrary.Ndef;
 using Newtonsoft.Json;
 using Serilog;
 using System;

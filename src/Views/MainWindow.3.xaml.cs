@@ -1,6 +1,5 @@
 using AutoUpdaterDotNET;
 using LibVLCSharp.Shared;
-using LibVLCSharp.WPF;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -13,15 +13,12 @@ using LibVLCSharp.Shared;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 
-using MiFare.Devices;
 
-using NdefLibrary.Ndef;
 
 using UniversalDeviceApplication.Models;
 using UniversalDeviceApplication.ViewModels;
 using UniversalDeviceApplication.Properties;
 
-using DataStore;
 
 
 namespace UniversalDeviceApplication.Views

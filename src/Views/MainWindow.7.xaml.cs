@@ -25,7 +25,6 @@ using System.Windows.Threading;
 using UniversalDeviceApplication.Models;
 using UniversalDeviceApplication.ViewModels;
 using Forms = System.Windows.Forms;
-using Ndef = NdefLibrary.Ndef.NdefMessage;
 
 namespace UniversalDeviceApplication.Views
 {
@@ -641,7 +640,7 @@ namespace UniversalDeviceApplication.Views
                 // declining.
                 if (answer.ToString().Contains("Affirmative"))
                 {
-                    await RebootDevice();
+                    await RebootDevice(false);
                     return;
                 }
             }
@@ -814,7 +813,7 @@ namespace UniversalDeviceApplication.Views
                         MessageDialogStyle.AffirmativeAndNegative);
                 if (answer.ToString().Contains("Affirmative"))
                 {
-                    await RebootDevice();
+                    await RebootDevice(false);
                     return;
                 }
             }

@@ -3,7 +3,6 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using MaterialDesignThemes.Wpf;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using NdefLibrary.Ndef;
 using Newtonsoft.Json;
 using Serilog;
 using System;

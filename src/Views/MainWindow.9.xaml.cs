@@ -28,10 +28,6 @@ using Path = System.IO.Path;
 using File = System.IO.File;
 using MaterialDesignThemes.Wpf;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using MiFare;
-using NdefLibrary.Ndef;
-using NdefLibrary.Ndef.NdefExceptions;
-using UniversalDeviceApplication.Classes;
 using UniversalDeviceApplication.Views;
 using ListViewItem = System.Windows.Controls.ListViewItem;
 

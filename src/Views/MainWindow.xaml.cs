@@ -24,20 +24,14 @@ using UniversalDeviceApplication.ViewModels;
 using DragEventArgs = System.Windows.DragEventArgs;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using ListView = System.Windows.Controls.ListView;
-using NdefTools.Repository.Template;
-using NdefTools.Repository.Template.Record;
-using UniversalDeviceApplication.Network;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using AutoUpdaterDotNET;
 using UniversalDeviceApplication.Properties;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
-using LibVLCSharp.WPF;
 using static System.Net.Mime.MediaTypeNames;
 using MessageBox = System.Windows.MessageBox;
-using IDevice = UniversalDeviceApplication.Models.IDevice;
 using System.Windows.Controls;
-using static System.Text.Encoding;
 
 namespace UniversalDeviceApplication.Views
 {
@@ -60,6 +54,7 @@ namespace UniversalDeviceApplication.Views
             this.Loaded += MainWindow_Loaded;
             this.Closing += MainWindow_Closing;
             this.SizeChanged += MainWindow_SizeChanged;
+            this.SourceInitialized += (sender, e) => System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle).AddHook(HandleMessages);
             ViewModel.OnCustomDebugger += ViewModel_OnCustomDebugger;
             ViewModel.ErrorFile.OnCustomDebugger += ErrorFile_OnCustomDebugger;
             ViewModel.OnLoginResults += ViewModel_OnLoginResults;

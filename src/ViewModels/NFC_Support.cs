@@ -113,19 +113,26 @@ namespace UniversalDeviceApplication.ViewModels
         }
 
         /// <summary>
-        /// Reads the card block by block up to the NDEF terminator; null when canceled.
+        /// Reads the card block by block, as far as the NDEF TLV its first block announces; null
+        /// when canceled.
         /// </summary>
         private async Task<string> ReadCard()
         {
             List<byte> data = new List<byte>();
             int capacity = reader.Card.Memory.Length;
-            for (int offset = 0; offset < capacity && !data.Contains(0xFE); offset += BlockSize)
+            int size = BlockSize;
+            for (int offset = 0; offset < Math.Min(size, capacity); offset += BlockSize)
             {
                 if (CancelCracking)
                 {
                     return null;
                 }
                 data.AddRange(reader.Read(offset, Math.Min(BlockSize, capacity - offset)));
+                if (offset == 0 && data[0] == 0x03)
+                {
+                    // Type and length (three bytes when the first is 0xFF), the message, the terminator
+                    size = data[1] == 0xFF ? 4 + ((data[2] << 8) | data[3]) + 1 : 2 + data[1] + 1;
+                }
                 await Task.Yield();
             }
             return JsonFromTlv(data.ToArray());

@@ -191,12 +191,12 @@ namespace DeviceStandIn
         private void AnswerDownload(NetworkStream stream, int cmd, CommandDataSettings data)
         {
             string path = Path.Combine(Settings.FilesFolder, cmd == (ushort)CommandsCodes.CMD_SNAPSHOT_DOWNLOAD ? "snapshots.zip" : cmd == (ushort)CommandsCodes.CMD_DUMP_LOGS ? "logs.zip" : "request.csr");
-            CommandDataSettings reply = new CommandDataSettings();
             if (data.Port != 0)
             {
                 Task.Run(() => SendFile(path, data));
                 return;
             }
+            CommandDataSettings reply = new CommandDataSettings();
             if (cmd == (ushort)CommandsCodes.CMD_CREATE_CSR && data.CheckFileExists)
             {
                 reply.CheckFileExists = File.Exists(path);

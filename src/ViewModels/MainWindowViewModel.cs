@@ -3916,10 +3916,10 @@ namespace UniversalDeviceApplication.ViewModels
 
                 NfcConfigJsonASCII = JsonConvert.SerializeObject(configData.Sections, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings { ContractResolver = new NfcConfigContractResolver(), NullValueHandling = NullValueHandling.Ignore });
                 OnCustomDebugger.Invoke(NfcConfigJsonASCII);
-                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("Title", "T");
-                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("Settings", "S");
-                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("Ident", "I");
-                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("Value", "V");
+                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("\"Title\"", "\"T\"");
+                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("\"Settings\"", "\"S\"");
+                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("\"Ident\"", "\"I\"");
+                NfcConfigJsonASCII = NfcConfigJsonASCII.Replace("\"Value\"", "\"V\"");
                 await NfcCommObj.FormatCard();
                 await NfcCommObj.WriteCard(NfcConfigJsonASCII);
 

@@ -454,10 +454,11 @@ namespace UniversalDeviceApplication.Views
         }
 
         /// <summary>
-        /// Intentionally empty handler.
+        /// Records the press point that PreviewMouseMove measures a drag from.
         /// </summary>
         private void SelectedSiteObjectList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            dragStartPoint = e.GetPosition(null);
         }
 
         private void SelectedSiteObjectList_PreviewMouseMove(object sender, MouseEventArgs e)

@@ -180,12 +180,12 @@ namespace UniversalDeviceApplication.Views
             {
                 // First connect to the device...
                 int SecondsWaiting = 0;
-                // Both active flags are set before the confirmation. Only the timeout branch below
-                // clears them.
-                IsAttemptRebootDeviceActive = true;
-                IsResyncLocalConfigActive = true;
                 if (await this.ShowMessageAsync("Reboot Device Confirmation", "You are about to reboot the device remotely.  Please confirm by clicking OK.", MessageDialogStyle.AffirmativeAndNegative) == MessageDialogResult.Affirmative)
                 {
+                    // Both active flags are set once the user has confirmed. The timeout branch
+                    // below clears them, or RefreshConfig once it has sent the reboot.
+                    IsAttemptRebootDeviceActive = true;
+                    IsResyncLocalConfigActive = true;
                     await DeviceConnect(true, ViewModel.SelectedDeviceSiteObj);
 
                     // Polling allows about eleven seconds. SecondsWaiting is checked at 0 through

@@ -352,6 +352,7 @@ namespace UniversalDeviceApplication.Views
                 InactivityTimer = new System.Windows.Threading.DispatcherTimer();
                 InactivityTimer.Tick += new EventHandler(InactivityTimer_Tick);
                 InactivityTimer.Interval = new TimeSpan(0, 0, 15); // halt all traffic after threshold of inactivity in SECONDS
+                InactivityTimer.Start();
 
                 MultiDeviceUpdateTimer = new System.Windows.Threading.DispatcherTimer();
                 MultiDeviceUpdateTimer.Tick += new EventHandler(MultiDeviceUpdateTimer_Tick);

@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace UniversalDeviceApplication.Views
 {
     /// <summary>
-    /// The Windows calls the window uses to take the text another start of the program sends it
-    /// (a WM_COPYDATA message) and to come to the front.
+    /// The Windows calls a start of the program uses to send the running window its text (a
+    /// WM_COPYDATA message), and the window to take that text and to come to the front.
     /// </summary>
     internal static class UnsafeNative
     {
@@ -22,6 +22,19 @@ namespace UniversalDeviceApplication.Views
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        private static extern nint SendMessage(nint hWnd, int message, nint wParam, ref COPYDATASTRUCT lParam);
+
+        /// <summary>
+        /// Sends the text to the window as the WM_COPYDATA message GetMessage reads.
+        /// </summary>
+        public static void SendMessage(nint handle, string text)
+        {
+            COPYDATASTRUCT data = new COPYDATASTRUCT { cbData = text.Length * 2, lpData = Marshal.StringToHGlobalUni(text) };
+            SendMessage(handle, WM_COPYDATA, 0, ref data);
+            Marshal.FreeHGlobal(data.lpData);
+        }
 
         /// <summary>
         /// The text of a WM_COPYDATA message, null for any other message.

@@ -1,6 +1,7 @@
 // Replacement for the MaterialDesignThemes.Wpf library, which no package registry here serves,
 // with only what the program's XAML uses, in plain WPF: DialogHost shows its DialogContent over
-// what it covers while IsOpen, and lets input through when closed; HintAssist.Hint is there for
+// what it covers while IsOpen, in front of the window's other parts and of the dialogs opened
+// before it, and lets input through when closed; HintAssist.Hint is there for
 // the XAML setters; Themes/MaterialDesign.xaml holds the resource keys the XAML looks up.
 using System.Windows;
 using System.Windows.Controls;
@@ -17,7 +18,10 @@ namespace MaterialDesignThemes.Wpf
             DependencyProperty.Register(nameof(DialogContent), typeof(object), typeof(DialogHost));
         public static readonly DependencyProperty IsOpenProperty =
             DependencyProperty.Register(nameof(IsOpen), typeof(bool), typeof(DialogHost),
-                new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+                new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnIsOpenChanged));
+
+        // The z-order given to the dialog opened last
+        private static int topmost;
 
         static DialogHost()
         {
@@ -38,6 +42,13 @@ namespace MaterialDesignThemes.Wpf
             root.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
             root.AppendChild(overlay);
             TemplateProperty.OverrideMetadata(typeof(DialogHost), new FrameworkPropertyMetadata(new ControlTemplate(typeof(DialogHost)) { VisualTree = root }));
+        }
+
+        // A dialog that opens is brought in front of everything beside it, the last opened on top
+        private static void OnIsOpenChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue)
+                Panel.SetZIndex((UIElement)d, ++topmost);
         }
 
         public object DialogContent

@@ -85,7 +85,9 @@ namespace UniversalDeviceApplication.Tests
 
             reader.Card = card;
             await ViewModelSession.WaitFor(() => session.CardStatus.LastOrDefault()?[1] == true ? "" : null);
-            await session.ViewModel.WriteNfcConfig(JsonConvert.DeserializeObject<ConfigData>(JsonConvert.SerializeObject(session.ViewModel.NfcConfigData[0])));
+            ConfigData accessControl = JsonConvert.DeserializeObject<ConfigData>(JsonConvert.SerializeObject(session.ViewModel.NfcConfigData[0]));
+            accessControl.Sections[0].Settings[0].Value = "Identity Desk 3";
+            await session.ViewModel.WriteNfcConfig(accessControl);
             session.CardStatus.Clear();
             reader.Card = card;
             await ViewModelSession.WaitFor(() => session.CardStatus.LastOrDefault()?[1] == true ? "" : null);
@@ -93,6 +95,7 @@ namespace UniversalDeviceApplication.Tests
             JArray written = JArray.Parse(session.ViewModel.GetJsonTextRead());
             Assert.Equal(new[] { "01", "02", "03" }, written.Select(section => (string)section["T"]));
             Assert.Equal("door1", (string)written[1]["S"][0]["I"]);
+            Assert.Equal("Identity Desk 3", (string)written[0]["S"][0]["V"]);
             Assert.Null(written[1]["S"][0]["Label"]);
 
             await session.ViewModel.FormatCard();

@@ -1,8 +1,9 @@
 // Stand-in for a network device, which is not rebuilt. It lets the program's own code run on this
-// machine, on loopback only: it answers the discovery packet with a reply built from its settings,
-// gives its key on each TCP connection, checks the login against its own user and password, sends
-// its configuration and status, applies a configuration update, acknowledges commands (and applies
-// a user/password change), and for a file transfer connects to the port the program opened and
+// machine, on loopback only: it answers the discovery packet with the reply in its settings, gives
+// its key on each TCP connection, checks the login against the accounts it accepts, sends its
+// configuration and status as its settings hold them, applies a configuration update and sends the
+// configuration back, acknowledges commands (and applies a user/password change to the account
+// logged in), and for a file transfer connects to the port the program opened and
 // sends or receives the file with its size and checksum. Files it sends come from its files folder
 // (snapshots.zip, logs.zip, request.csr); a file it receives whole is written there as
 // received-<command>.bin.
@@ -28,12 +29,14 @@ namespace DeviceStandIn
         /// <summary>
         /// The discovery reply; its IPaddress and Port are where the device takes TCP connections.
         /// </summary>
-        public DiscoveryReplyData Reply { get; set; }
-        public string User { get; set; }
-        public string Password { get; set; }
+        public JObject Reply { get; set; }
+        /// <summary>
+        /// The accounts the device accepts, each user with its password.
+        /// </summary>
+        public Dictionary<string, string> Accounts { get; set; }
         public string Key { get; set; }
-        public ConfigData Configuration { get; set; }
-        public StatusData Status { get; set; }
+        public JObject Configuration { get; set; }
+        public JObject Status { get; set; }
         public string FilesFolder { get; set; } = "files";
     }
 
@@ -60,7 +63,7 @@ namespace DeviceStandIn
         {
             Directory.CreateDirectory(Settings.FilesFolder);
             udp = new UdpClient(new IPEndPoint(IPAddress.Parse(Settings.DiscoveryAddress), Settings.DiscoveryPort));
-            listener = new TcpListener(IPAddress.Parse(Settings.Reply.IPaddress), Settings.Reply.Port);
+            listener = new TcpListener(IPAddress.Parse((string)Settings.Reply["IPaddress"]), (int)Settings.Reply["Port"]);
             listener.Start();
             Task.Run(AnswerDiscovery);
             Task.Run(AcceptSessions);
@@ -110,6 +113,7 @@ namespace DeviceStandIn
                     NetworkStream stream = client.GetStream();
                     Send(stream, PacketTypes.KEY, new KeyData { Key = Encoding.ASCII.GetString(Encode(Encoding.ASCII.GetBytes(Settings.Key))) });
 
+                    string user = null;
                     List<byte> received = new List<byte>();
                     byte[] buffer = new byte[65536];
                     int read;
@@ -118,7 +122,7 @@ namespace DeviceStandIn
                         received.AddRange(buffer.Take(read));
                         foreach (JObject packet in Unframe(received))
                         {
-                            Answer(stream, packet);
+                            Answer(stream, packet, ref user);
                         }
                     }
                 }
@@ -127,19 +131,23 @@ namespace DeviceStandIn
             }
         }
 
-        private void Answer(NetworkStream stream, JObject packet)
+        /// <summary>
+        /// Answers one packet of a session; user is the account that session logged in with.
+        /// </summary>
+        private void Answer(NetworkStream stream, JObject packet, ref string user)
         {
             int type = (int)packet["P_TYPE"];
             if (type == (short)PacketTypes.CONFIGURATION)
             {
                 foreach (JToken setting in packet["P_DATA"].SelectTokens("$..Settings[*]"))
                 {
-                    foreach (ConfigSettings own in AllSettings(Settings.Configuration).Where(s => s.Ident == (string)setting["Ident"]))
+                    foreach (JToken own in Settings.Configuration.SelectTokens("$..Settings[*]").Where(s => (string)s["Ident"] == (string)setting["Ident"]))
                     {
-                        own.Value = (string)setting["Value"];
+                        own["Value"] = setting["Value"];
                     }
                 }
                 Acknowledge(stream, packet);
+                Send(stream, PacketTypes.CONFIGURATION, Settings.Configuration);
                 return;
             }
             if (type != (short)PacketTypes.COMMAND)
@@ -156,17 +164,20 @@ namespace DeviceStandIn
             switch ((CommandsCodes)command.CMD)
             {
                 case CommandsCodes.CMD_LOGIN:
-                    bool accepted = data.UN == Settings.User && DecryptPassword(data.PW) == Settings.Password;
+                    bool accepted = data.UN != null && Settings.Accounts.TryGetValue(data.UN, out string password) && DecryptPassword(data.PW) == password;
                     Send(stream, PacketTypes.AUTH, new AuthData { Status = accepted ? 1 : 0 });
                     if (accepted)
                     {
+                        user = data.UN;
                         Send(stream, PacketTypes.CONFIGURATION, Settings.Configuration);
                         Send(stream, PacketTypes.STATUS, Settings.Status);
                     }
                     return;
                 case CommandsCodes.CMD_SET_USERPASS:
-                    Settings.User = data.UN;
-                    Settings.Password = DecryptPassword(data.PW);
+                    if (user != null)
+                        Settings.Accounts.Remove(user);
+                    Settings.Accounts[data.UN] = DecryptPassword(data.PW);
+                    user = data.UN;
                     break;
                 case CommandsCodes.CMD_FIRMWARE_UPDATE_REQUEST:
                     Send(stream, PacketTypes.COMMAND, new CommandData { CMD = command.CMD, CMD_DATA = new CommandDataSettings { Filename = data.Filename + ".LDR" } });
@@ -239,11 +250,6 @@ namespace DeviceStandIn
                     File.WriteAllBytes(Path.Combine(Settings.FilesFolder, "received-" + cmd + ".bin"), bytes);
                 }
             }
-        }
-
-        private static IEnumerable<ConfigSettings> AllSettings(ConfigData section)
-        {
-            return (section.Settings ?? Enumerable.Empty<ConfigSettings>()).Concat((section.Sections ?? Enumerable.Empty<ConfigData>()).SelectMany(AllSettings));
         }
 
         private void Acknowledge(NetworkStream stream, JObject packet)

@@ -15,8 +15,8 @@ namespace DeviceStandIn
             using (Device device = new Device(settings))
             {
                 device.Start();
-                Console.WriteLine("Device stand-in \"" + settings.Reply.Name + "\": discovery on " + settings.DiscoveryAddress + ":" + settings.DiscoveryPort +
-                    ", sessions on " + settings.Reply.IPaddress + ":" + settings.Reply.Port + ". Press Enter to stop.");
+                Console.WriteLine("Device stand-in \"" + settings.Reply["Name"] + "\": discovery on " + settings.DiscoveryAddress + ":" + settings.DiscoveryPort +
+                    ", sessions on " + settings.Reply["IPaddress"] + ":" + settings.Reply["Port"] + ". Press Enter to stop.");
                 Console.ReadLine();
             }
         }

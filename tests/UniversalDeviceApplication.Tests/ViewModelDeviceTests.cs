@@ -68,8 +68,7 @@ namespace UniversalDeviceApplication.Tests
             await session.ViewModel.ChangeUsernamePassword("operator", "n3w");
 
             await session.WaitForCommand(CommandsCodes.CMD_SET_USERPASS);
-            Assert.Equal("operator", session.Device.Settings.User);
-            Assert.Equal("n3w", session.Device.Settings.Password);
+            Assert.Equal("n3w", session.Device.Settings.Accounts["operator"]);
         }
 
         [Fact]
@@ -83,7 +82,7 @@ namespace UniversalDeviceApplication.Tests
             Assert.Equal(0, session.ViewModel.InvalidConfigurationFields);
             session.ViewModel.UpdateDevice();
 
-            await ViewModelSession.WaitFor(() => session.Device.Settings.Configuration.Sections[0].Settings.Single(s => s.Ident == "volume").Value == "8" ? "" : null);
+            await ViewModelSession.WaitFor(() => (string)session.Device.Settings.Configuration["Sections"][0]["Settings"].Single(s => (string)s["Ident"] == "volume")["Value"] == "8" ? "" : null);
             Assert.Equal(new[] { 1, 1 }, session.LoginResults);
         }
 

@@ -112,6 +112,7 @@ namespace UniversalDeviceApplication.ViewModels
             ErrLog.ErrorCode = ex.HResult;
             ErrLog.OccuredOn = DateTime.Now;
             PastErrorCodes.Add(ErrLog);
+            PastErrorCodes.RemoveAll(err => err.ErrorCode == ex.HResult && ErrLog.OccuredOn.Subtract(err.OccuredOn).TotalSeconds >= 60); //Only the last 60 seconds count
             var warnInterval = DateTime.Now.Subtract(IntitalErrorOccurence(ex.HResult));
             if (CountErrorOccurence(ex.HResult) > 10 && warnInterval.TotalSeconds < 60)
             {

@@ -185,13 +185,18 @@ namespace UniversalDeviceApplication.ViewModels
             }
         }
 
-        // Updates the local ip address, drops from the multicast group and rejoins it.
+        // Updates the local ip address: drops from the multicast group, binds a new socket to the address and rejoins.
         public void UpdateLocalIPAddress(IPAddress localIPaddress)
         {
             // drop multicast group                
             _udpclient.DropMulticastGroup(_multicastIPaddress);
 
             _localIPaddress = localIPaddress;
+            // Closing ends the pending receive of the old socket, which stays bound to its address
+            _udpclient.Close();
+            _udpclient = new UdpClient();
+            _udpclient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            _udpclient.Client.Bind(new IPEndPoint(_localIPaddress, _port));
             _remoteEndPoint = null;
             _remoteEndPoint = new IPEndPoint(_multicastIPaddress, _port);
 

@@ -652,6 +652,15 @@ namespace UniversalDeviceApplication.ViewModels
                         byte tempValue = 255;
                         while (tempValue != 0)
                         {
+                            if (i + 1 == max)
+                            {
+                                //The read ends inside the header, keep it until more bytes arrive
+                                this.IsPacketFragmented = true;
+                                this.IsLeftOverBytesYet = false;
+                                this.CompletePacketLength = max + 1;
+                                this.TempBuffer = DataStream;
+                                return;
+                            }
                             tempValue = DataStream[i + 1];
                             if (tempValue != 0)
                             {
@@ -1435,6 +1444,12 @@ namespace UniversalDeviceApplication.ViewModels
                 catch (Exception ex)
                 {
                     serverSocket = null;
+                    //Only a port that is taken or reserved is worth another try, any other error ends the transfer
+                    if (!(ex is SocketException socketError && (socketError.SocketErrorCode == SocketError.AddressAlreadyInUse || socketError.SocketErrorCode == SocketError.AccessDenied)))
+                    {
+                        this.OnUpdateProgress?.Invoke(-999, -999, 0);
+                        throw;
+                    }
                     await this.ErrorFile.ErrorCollection(ex);
                 }
             }

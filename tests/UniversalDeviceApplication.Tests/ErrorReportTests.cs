@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using UniversalDeviceApplication.ViewModels;
 using Xunit;
@@ -52,6 +54,28 @@ namespace UniversalDeviceApplication.Tests
         public void SameErrorElevenTimesInAMinuteIsReportedOnceAsReoccurring()
         {
             for (int i = 0; i < 21; i++)
+            {
+                report.CaughtErrorMsg(new ExternalException("again", 1234));
+            }
+
+            Assert.Equal(new[] { "Reoccurring error triggered more than 10 times in under 60 seconds!" }, criticalTitles);
+        }
+
+        [Fact]
+        public void ErrorsOlderThanAMinuteDoNotHoldBackTheReoccurringWarning()
+        {
+            for (int i = 0; i < 3; i++)
+            {
+                report.CaughtErrorMsg(new ExternalException("again", 1234));
+            }
+            // The three occurrences are moved two minutes into the past.
+            FieldInfo pastErrors = typeof(ErrorReport).GetField("PastErrorCodes", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (object occurrence in (IEnumerable)pastErrors.GetValue(report))
+            {
+                occurrence.GetType().GetField("OccuredOn").SetValue(occurrence, DateTime.Now.AddMinutes(-2));
+            }
+
+            for (int i = 0; i < 11; i++)
             {
                 report.CaughtErrorMsg(new ExternalException("again", 1234));
             }

@@ -55,6 +55,16 @@ namespace UniversalDeviceApplication.Tests
         }
 
         [Fact]
+        public async Task ReadEndingInsideTheNextHeaderKeepsThatPacket()
+        {
+            byte[] status = Frame(Status);
+
+            List<string> packets = await Receive(Frame(Config).Concat(status.Take(2)).ToArray(), status.Skip(2).ToArray());
+
+            Assert.Equal(new[] { Config, Status }, packets);
+        }
+
+        [Fact]
         public async Task TwoPacketsInOneReadAreBothHandedOn()
         {
             List<string> packets = await Receive(Frame(Config).Concat(Frame(Status)).ToArray());

@@ -193,6 +193,20 @@ namespace UniversalDeviceApplication.Tests
         }
 
         [Fact]
+        public async Task FirmwareUpdateFromAnAddressNotOnThisMachineEndsAsInterrupted()
+        {
+            await session.Login();
+            session.ViewModel.FirmwareFilePath = Path.Combine(session.Folder, "update.bin");
+            File.WriteAllBytes(session.ViewModel.FirmwareFilePath, new byte[100]);
+            session.ViewModel.NetworkCommObj.LocalNetworkIPAddress = "2001:db8::1";
+
+            Task update = session.ViewModel.UpdateFirmware();
+
+            Assert.Same(update, await Task.WhenAny(update, Task.Delay(5000)));
+            Assert.Equal(new long[] { -999, -999 }, session.Progress.Last());
+        }
+
+        [Fact]
         public async Task Sp2DeviceNamesTheFileForAMultiDeviceUpdate()
         {
             await session.Login();

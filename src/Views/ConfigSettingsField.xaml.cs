@@ -228,7 +228,7 @@ namespace UniversalDeviceApplication.Views
                 {
                     if (charArray[i] == '1')
                     {
-                        ((ListBoxItem)ucValue10a.ItemContainerGenerator.ContainerFromIndex(i)).IsSelected = true;
+                        if (!ucValue10a.SelectedItems.Contains(ucValue10a.Items[i])) ucValue10a.SelectedItems.Add(ucValue10a.Items[i]);
                     }
                 }
                 string StrHour, StrMinute;
@@ -259,6 +259,7 @@ namespace UniversalDeviceApplication.Views
                 {
                     if (DateInfo.Substring(6, 2) == "PM" && Hour < 12) { Hour += 12; }
                 }
+                if (Hour == 12 && DateInfo.EndsWith("AM")) { Hour = 0; }
                 ucValue10b.SelectedDateTime = new DateTime(DateTime.Now.Year, DateTime.Now.Month, DateTime.Now.Day, Hour, Minute, 0);
             }
             if (DatatypeSetting == 11)
@@ -393,7 +394,7 @@ namespace UniversalDeviceApplication.Views
         #region "Control Events"
         private void ucValue1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (DatatypeSetting == 1)
+            if (DatatypeSetting == 1 && ucValue1.SelectedIndex >= 0)
             {
                 // The index is looked up in ListSetting, so that collection must stay the one set
                 // as ItemsSource for the indexes to line up.
@@ -402,7 +403,7 @@ namespace UniversalDeviceApplication.Views
         }
         private void ucValue2_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (DatatypeSetting == 2)
+            if (DatatypeSetting == 2 && ucValue2.SelectedIndex >= 0)
             {
                 ValueSetting = ListSetting[ucValue2.SelectedIndex].Value;
             }
@@ -544,9 +545,9 @@ namespace UniversalDeviceApplication.Views
                     {
                         if (ucValue10b.SelectedDateTime.HasValue)
                         {
-                            // ToShortTimeString follows the current culture. The load parser only
-                            // reads the "h:mm AM/PM" shape.
-                            strTemp = ucValue10b.SelectedDateTime.Value.ToShortTimeString();
+                            // Written in the "h:mm AM/PM" shape the load parser reads, whatever the
+                            // current culture.
+                            strTemp = ucValue10b.SelectedDateTime.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -577,7 +578,7 @@ namespace UniversalDeviceApplication.Views
                     {
                         if (ucValue10b.SelectedDateTime.HasValue)
                         {
-                            strTemp = ucValue10b.SelectedDateTime.Value.ToShortTimeString();
+                            strTemp = ucValue10b.SelectedDateTime.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
                         }
                     }
                 }

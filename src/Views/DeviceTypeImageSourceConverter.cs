@@ -16,7 +16,7 @@ namespace UniversalDeviceApplication.Views {
 
             try {
                 if( value == null )
-                    return -1;
+                    return new BitmapImage( _pathUri );
 
                 // A non-int value throws here; the catch below keeps the generic image.
                 int _deviceType = ( int )value;

@@ -48,7 +48,7 @@ namespace UniversalDeviceApplication.Views
                         {
                             // we only redraw the list if there is some sort of selection change
                             SelectedSiteObjectList.ItemsSource = null;
-                            ViewModel.SelectedSiteObjects = item.SiteObjects.Where(so => so.IsFolder == false) as ObservableCollection<SiteObject>;
+                            ViewModel.SelectedSiteObjects = new ObservableCollection<SiteObject>(item.SiteObjects.Where(so => so.IsFolder == false));
                             // The list shows only the devices directly inside the selected folder;
                             // subfolders stay in the tree.
                             SelectedSiteObjectList.ItemsSource = item.SiteObjects.Where(so => so.IsFolder == false);
@@ -224,18 +224,18 @@ namespace UniversalDeviceApplication.Views
 
                     if (item.IsFolder)
                     {
-                        this.SiteLayoutTreeView.ContextMenu = SiteLayoutTreeView.Resources["FolderContext"] as ContextMenu;
+                        SelectedSiteObjectList.ContextMenu = SelectedSiteObjectList.Resources["FolderContext"] as ContextMenu;
                         if (item.SiteObjects != null)
                         {
                             // we only redraw the list if there is some sort of selection change
                             SelectedSiteObjectList.ItemsSource = null;
-                            ViewModel.SelectedSiteObjects = item.SiteObjects.Where(so => so.IsFolder == false) as ObservableCollection<SiteObject>;
+                            ViewModel.SelectedSiteObjects = new ObservableCollection<SiteObject>(item.SiteObjects.Where(so => so.IsFolder == false));
                             SelectedSiteObjectList.ItemsSource = item.SiteObjects.Where(so => so.IsFolder == false);
                         }
                     }
                     else
                     {
-                        this.SiteLayoutTreeView.ContextMenu = SiteLayoutTreeView.Resources["DeviceContext"] as ContextMenu;
+                        SelectedSiteObjectList.ContextMenu = SelectedSiteObjectList.Resources["DeviceContext"] as ContextMenu;
                     }
 
                     ViewModel.SelectedDeviceSiteObj = item as SiteObject;
@@ -338,8 +338,10 @@ namespace UniversalDeviceApplication.Views
                 }
                 // After a removal, focus returns to the first top-level item because the removed
                 // item can no longer hold the selection.
+                // The tree was just rebound, so its containers are generated first.
+                SiteLayoutTreeView.UpdateLayout();
                 TreeViewItem item = SiteLayoutTreeView.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
-                item.Focus();
+                item?.Focus();
                 await RefreshSiteLayout();
             }
             catch (Exception ex)
@@ -371,6 +373,7 @@ namespace UniversalDeviceApplication.Views
                     // and the paste both find it by this new ID.
                     CutSiteObject = ViewModel.SelectedDeviceSiteObj;
                     CutSiteObject.SiteObjectID = await ViewModel.NewObjectID();
+                    CutSiteObjects = null;
 
                     // The result list is emptied first so that SiteObjectsFound[0] can only come
                     // from this search and not from an earlier one.
@@ -395,10 +398,17 @@ namespace UniversalDeviceApplication.Views
         {
             try
             {
+                // A folder cannot go into itself or into one of its own subfolders.
+                if (CutSiteObject != null && IsSiteObjectWithin(CutSiteObject, ViewModel.SelectedDeviceSiteObj.SiteObjectID))
+                {
+                    await DialogManager.ShowMessageAsync(this, "Paste Folder Limitation", "A folder cannot be pasted into itself or into one of its subfolders.");
+                    return;
+                }
+
                 SiteLayoutTreeView.ItemsSource = null;
 
-                // A multi-item cut and a single cut can both be waiting at once, and one paste
-                // moves both under the selected folder.
+                // A new cut drops the other kind, so either the multi-item cut or the single cut
+                // is moved under the selected folder.
                 if (CutSiteObjects != null)
                 {
                     foreach (SiteObject objCut in CutSiteObjects)
@@ -409,7 +419,8 @@ namespace UniversalDeviceApplication.Views
                     }
                 }
                 
-                if (CutSiteObject != null)
+                // A cut object that was removed from the layout since is not put back.
+                if (CutSiteObject != null && ViewModel.SiteLayout.Any(so => IsSiteObjectWithin(so, CutSiteObject.SiteObjectID)))
                 {
                     CutSiteObject.IsCopying = false;
                     await ViewModel.RemoveSiteObject(CutSiteObject.SiteObjectID, ViewModel.SiteLayout);
@@ -515,9 +526,17 @@ namespace UniversalDeviceApplication.Views
             return null;
         }
 
+        /// <summary>
+        /// True when the object with this ID is siteObject itself or lies anywhere below it.
+        /// </summary>
+        private static bool IsSiteObjectWithin(SiteObject siteObject, int objectID)
+        {
+            return siteObject.SiteObjectID == objectID || (siteObject.SiteObjects != null && siteObject.SiteObjects.Any(child => IsSiteObjectWithin(child, objectID)));
+        }
+
         private async void SiteLayoutTreeView_Drop(object sender, DragEventArgs e)
         {
-            if ((TreeView)e.Source != null)
+            if (e.Source != null)
             {
                 SiteObject droppedData = e.Data.GetData(typeof(SiteObject)) as SiteObject;
                 TreeView target = sender as TreeView;
@@ -527,7 +546,7 @@ namespace UniversalDeviceApplication.Views
 
                 // Only a folder can take a drop. Dropping onto a device does nothing, and the
                 // dragged object stays where it was.
-                if (((SiteObject)(target.SelectedItem)).IsFolder == true)
+                if ((target.SelectedItem as SiteObject)?.IsFolder == true && droppedData != null)
                 {
                     int ParentFolderID = ((SiteObject)(target.SelectedItem)).SiteObjectID;
 
@@ -562,7 +581,7 @@ namespace UniversalDeviceApplication.Views
         {
             // The drop is refused, and shows the No cursor, when the pointer is over the tree
             // itself or over something that is not a folder.
-            if (sender == e.Source || ((SiteObject)e.Source).IsFolder == false)
+            if (sender == e.Source || ((e.Source as FrameworkElement)?.DataContext as SiteObject)?.IsFolder != true)
             {
                 e.Effects = DragDropEffects.None;
                 this.Cursor = Cursors.No;
@@ -619,8 +638,10 @@ namespace UniversalDeviceApplication.Views
                         SiteLayoutTreeView.ItemsSource = ViewModel.SiteLayout;
                     }
                 }
+                // The tree was just rebound, so its containers are generated first.
+                SiteLayoutTreeView.UpdateLayout();
                 TreeViewItem item = SiteLayoutTreeView.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
-                item.Focus();
+                item?.Focus();
                 await RefreshSiteLayout();
             }
             catch (Exception ex)
@@ -647,6 +668,7 @@ namespace UniversalDeviceApplication.Views
 
                         CutSiteObjects = null;
                         CutSiteObjects = new ObservableCollection<SiteObject>();
+                        CutSiteObject = null;
                         foreach (SiteObject selected in this.SelectedSiteObjectList.SelectedItems)
                         {
                             SiteObject obj = (SiteObject)selected;
@@ -676,6 +698,7 @@ namespace UniversalDeviceApplication.Views
                     CutSiteObject = new SiteObject();
                     CutSiteObject = ViewModel.SelectedDeviceSiteObj;
                     CutSiteObject.SiteObjectID = await ViewModel.NewObjectID();
+                    CutSiteObjects = null;
 
                     if (ViewModel.SiteObjectsFound != null) { ViewModel.SiteObjectsFound.Clear(); } else { ViewModel.SiteObjectsFound = new ObservableCollection<SiteObject>(); }
                     await ViewModel.FindSiteObject(ViewModel.SelectedDeviceSiteObj.SiteObjectID, ViewModel.SiteLayout, "", "", "", false);

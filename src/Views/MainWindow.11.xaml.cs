@@ -158,9 +158,11 @@ namespace UniversalDeviceApplication.Views
                             }
                         }
                     }
-                    // Moves focus back to the top level folder, the tree's first container.
+                    // Moves focus back to the top level folder, the tree's first container, once the
+                    // rebound tree has generated it.
+                    SiteLayoutTreeView.UpdateLayout();
                     TreeViewItem siteLayoutItem = SiteLayoutTreeView.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
-                    siteLayoutItem.Focus();
+                    siteLayoutItem?.Focus();
 
                     // Sorts, rebinds, resolves duplicate addresses, saves and then queries
                     // devices.
@@ -187,6 +189,7 @@ namespace UniversalDeviceApplication.Views
                     ViewModel.IsCuttingAndPasting = true;
                     CutSiteObjects = null;
                     CutSiteObjects = new ObservableCollection<ViewModels.SiteObject>();
+                    CutSiteObject = null;
                     foreach (ViewModels.SiteObject siteObject in SelectedSiteObjectList.SelectedItems)
                     {
                         CutSiteObjects.Add(siteObject);
@@ -227,6 +230,7 @@ namespace UniversalDeviceApplication.Views
                     // object itself, not a copy. The IsCopying change below is seen through both
                     // references.
                     CutSiteObject = ViewModel.SelectedDeviceSiteObj;
+                    CutSiteObjects = null;
 
                     if (ViewModel.SiteObjectsFound != null)
                     {
@@ -258,6 +262,12 @@ namespace UniversalDeviceApplication.Views
                 // stay held and cutting mode stays on.
                 if (ViewModel.SelectedDeviceSiteObj.IsFolder)
                 {
+                    // A folder cannot go into itself or into one of its own subfolders.
+                    if (CutSiteObject != null && IsSiteObjectWithin(CutSiteObject, ViewModel.SelectedDeviceSiteObj.SiteObjectID))
+                    {
+                        await this.ShowMessageAsync("Paste Folder Limitation", "A folder cannot be pasted into itself or into one of its subfolders.", MessageDialogStyle.Affirmative);
+                        return;
+                    }
                     SiteLayoutTreeView.ItemsSource = null;
                     if (CutSiteObjects != null)
                     {
@@ -269,7 +279,8 @@ namespace UniversalDeviceApplication.Views
                             await ViewModel.AddSiteObject(ViewModel.SelectedDeviceSiteObj.SiteObjectID, ViewModel.SiteLayout, siteObject);
                         }
                     }
-                    if (CutSiteObject != null)
+                    // A cut object that was removed from the layout since is not put back.
+                    if (CutSiteObject != null && ViewModel.SiteLayout.Any(so => IsSiteObjectWithin(so, CutSiteObject.SiteObjectID)))
                     {
                         await ViewModel.RemoveSiteObject(CutSiteObject.SiteObjectID, ViewModel.SiteLayout);
                         await ViewModel.AddSiteObject(ViewModel.SelectedDeviceSiteObj.SiteObjectID, ViewModel.SiteLayout, CutSiteObject);
@@ -640,11 +651,10 @@ namespace UniversalDeviceApplication.Views
 
         private void MultiSiteLayoutsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Any selection change enables the three buttons, including one that clears the
-            // selection.
-            RenameSiteLayoutButton.IsEnabled = true;
-            DeleteSiteLayoutButton.IsEnabled = true;
-            OpenSiteLayoutButton.IsEnabled = true;
+            // The three buttons are enabled only while a layout is selected.
+            RenameSiteLayoutButton.IsEnabled = MultiSiteLayoutsList.SelectedItem != null;
+            DeleteSiteLayoutButton.IsEnabled = MultiSiteLayoutsList.SelectedItem != null;
+            OpenSiteLayoutButton.IsEnabled = MultiSiteLayoutsList.SelectedItem != null;
         }
     }
 }

@@ -606,8 +606,12 @@ namespace UniversalDeviceApplication.Views
                 {
                     NfcConfigTreeViewSections.ItemsSource = ViewModel.NfcConfigData;
                 }
-                await SelectConfigItem(ViewModel.NfcConfigData,
-                   ViewModel.NfcConfigData[0].Sections[0].Title, null);
+                // No template, or one without sections, leaves nothing to select.
+                if (ViewModel.NfcConfigData?.Count > 0 && ViewModel.NfcConfigData[0].Sections?.Count > 0)
+                {
+                    await SelectConfigItem(ViewModel.NfcConfigData,
+                       ViewModel.NfcConfigData[0].Sections[0].Title, null);
+                }
 
                 // The first tree item is selected and its section shown only once per loaded
                 // template. The title is trimmed by three characters here in the same way as in
@@ -669,7 +673,7 @@ namespace UniversalDeviceApplication.Views
                 NFC_StopReadingCard.Visibility = Visibility.Collapsed;
                 // The version shown comes from the first config entry, even when another section
                 // is selected.
-                ViewModel.StatusBarMessage = "Loaded Feature Access configuration (ver. " + ViewModel.NfcConfigData[0].Version + ")";
+                ViewModel.StatusBarMessage = "Loaded Feature Access configuration (ver. " + ViewModel.NfcConfigData?.FirstOrDefault()?.Version + ")";
             }
         }
 

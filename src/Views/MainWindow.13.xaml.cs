@@ -196,6 +196,12 @@ namespace UniversalDeviceApplication.Views
                         // shows the warning but still allows the upload.
                         if (selectedImage.PixelWidth != 480 || selectedImage.PixelHeight != 75) { ESportraitImageWarning.Visibility = Visibility.Visible; } else { ESportraitImageWarning.Visibility = Visibility.Hidden; }
                     }
+                    else
+                    {
+                        ESportraitFileArea.Visibility = Visibility.Hidden;
+                        ESportraitFileName.Text = "";
+                        if (ViewModel.EntryStationLandscapeImagePath == "" && ViewModel.EntryStationPortraitImagePath == "") { BeginEntryStationGraphicsButton.IsEnabled = false; }
+                    }
                 }
                 else
                 {

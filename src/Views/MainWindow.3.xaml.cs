@@ -140,13 +140,13 @@ namespace UniversalDeviceApplication.Views
                     // Only devices, not folders, are listed and counted.
                     ObservableCollection<SiteObject> tempOC = new ObservableCollection<SiteObject>(ViewModel.SelectedDeviceSiteObj.SiteObjects.Where(so => so.IsFolder == false));
                     SelectedSiteObjectList.ItemsSource = null;
-                    ViewModel.SelectedSiteObjects = tempOC;
+                    ViewModel.SelectedSiteObjects = new ObservableCollection<SiteObject>(tempOC);
                     SelectedSiteObjectList.ItemsSource = ViewModel.SelectedDeviceSiteObj.SiteObjects.Where(so => so.IsFolder == false);
                     int numDevices = tempOC.Count;
                     if (numDevices == 1) SiteObjectsListFolderName.Text = ViewModel.SelectedDeviceSiteObj.Name + " [" + numDevices.ToString() + " device]";
                     else SiteObjectsListFolderName.Text = ViewModel.SelectedDeviceSiteObj.Name + " [" + numDevices.ToString() + " devices]";
-                    // ViewModel.SelectedSiteObjects refers to this same collection, so Clear
-                    // empties it too. The list keeps showing the query bound above.
+                    // ViewModel.SelectedSiteObjects holds its own copy, so Clear leaves it as it is.
+                    // The list keeps showing the query bound above.
                     tempOC.Clear();
                     tempOC = null;
                 }
@@ -197,7 +197,7 @@ namespace UniversalDeviceApplication.Views
                     // NetDeviceList is the myEthernetInterface selection
                     // if myLocalNetworkDevice is not null or empty, the app can make an intelligent guess wich one was intended from settings file
                     // if User is also a standard user, then all settings will be correct
-                    if (Properties.Settings.Default.myLocalNetworkDevice != "0" || Properties.Settings.Default.myLocalNetworkDevice != "")
+                    if (Properties.Settings.Default.myLocalNetworkDevice != "0" && Properties.Settings.Default.myLocalNetworkDevice != "")
                     {
                         int i = -1;
                         i = ViewModel.FindNetworkDeviceIndex(Properties.Settings.Default.myLocalNetworkDevice);
@@ -528,9 +528,9 @@ namespace UniversalDeviceApplication.Views
                         }
                         IsMultiDeviceFirmwareUpdateActive = false;
                         ViewModel.ActiveDeviceUpdating = null;
-                        // start auto discovery timer again
+                        // start auto discovery timer again, unless auto discovery is disabled
                         AutoDiscoveryTimer.Stop();
-                        AutoDiscoveryTimer.Start();
+                        if (AppSettingsAutoDiscoverInterval.SelectedIndex > 0) AutoDiscoveryTimer.Start();
                         // one final update is needed here to get that last column width change...
                         await RefreshSiteLayout();
 

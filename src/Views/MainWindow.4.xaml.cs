@@ -140,7 +140,7 @@ namespace UniversalDeviceApplication.Views
 						ViewModel.StatusBarMessage = ">>> SKIPPING OVER " + siteObject.Name + " FOR NOW...";
 						await SendDebugMessage(">>> SKIPPING OVER " + siteObject.Name + " FOR NOW...AUTHENTICATION KEY NOT RECEIVED WITHIN 10 SECONDS!");
 						await DeviceLogout();
-						break;
+						return;
 					}
 					SecondsWaiting++;
 				}
@@ -235,7 +235,9 @@ namespace UniversalDeviceApplication.Views
 					VersionCheckTimer.Start();
 					Uri uriRemoteSource = new("https://updates.example/guda/PUBLIC_RELEASE_AutoUpdater.xml");
 					HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(uriRemoteSource);
-					HttpWebResponse myHttpWebResponse = (HttpWebResponse)webRequest.GetResponse();
+					HttpWebResponse myHttpWebResponse;
+					// A not-found or server error status comes back as an exception that carries the response.
+					try { myHttpWebResponse = (HttpWebResponse)webRequest.GetResponse(); } catch (WebException ex) when (ex.Response is HttpWebResponse) { myHttpWebResponse = (HttpWebResponse)ex.Response; }
 					int iResponseStatusCode = (int)myHttpWebResponse.StatusCode;
 					if (iResponseStatusCode == 200)
 					{
@@ -702,7 +704,7 @@ namespace UniversalDeviceApplication.Views
 									ViewModel.currentStatusStatus.Clear();
 									if (ViewModel.currentStatusData[0].Status != null)
 									{
-										ViewModel.currentStatusStatus = new(ViewModel.currentStatusData[0].Status);
+										ViewModel.currentStatusStatus = new(ViewModel.currentStatusData[0].Status ?? new());
 										StatusListView.ItemsSource = ViewModel.currentStatusStatus;
 									}
 
@@ -735,7 +737,7 @@ namespace UniversalDeviceApplication.Views
 								if (ViewModel.currentStatusData.Count > 0)
 								{
 									ViewModel.currentStatusStatus.Clear();
-									ViewModel.currentStatusStatus = new(ViewModel.currentStatusData[0].Status);
+									ViewModel.currentStatusStatus = new(ViewModel.currentStatusData[0].Status ?? new());
 									StatusListView.ItemsSource = ViewModel.currentStatusStatus;
 								}
 								else

@@ -289,6 +289,8 @@ namespace UniversalDeviceApplication.Views
             }
             catch (Exception ex)
             {
+                // A failed template check must not block the next refresh's check.
+                IsUpdatingNfcTemplateFile = false;
                 ViewModel.ErrorFile.CaughtErrorMsg(ex);
             }
         }
@@ -458,7 +460,7 @@ namespace UniversalDeviceApplication.Views
                         StatusTabItem.IsEnabled = false;
                         ToolsTabItem.IsEnabled = true;
 
-                        AutoDiscoveryTimer.Start();
+                        if (AppSettingsAutoDiscoverInterval.SelectedIndex > 0) AutoDiscoveryTimer.Start();
                         VersionCheckTimer.Start();
 
                         IsViewOnlyConfig = false;

@@ -202,7 +202,7 @@ namespace UniversalDeviceApplication.Views
 
                     else
                     {
-                        StatusBarItem2.ToolTip = "Connected to " + activeDevice.Name + " @ " + ViewModel.SelectedDeviceSiteObj.IPaddress + ":" + ViewModel.SelectedDeviceSiteObj.Port;
+                        StatusBarItem2.ToolTip = "Connected to " + activeDevice.Name + " @ " + activeDevice.IPaddress + ":" + activeDevice.Port;
 
                         // The periodic connection timer is started only for an interactive login,
                         // not while one of the batch or resync operations is driving the login.
@@ -593,9 +593,14 @@ namespace UniversalDeviceApplication.Views
             ImportCertAdminText.Visibility = Visibility.Hidden;
             ImportCertAdminButton.Visibility = Visibility.Hidden;
 
-            // Resets rows 0 to 16 to zero height. Each permission block in ShowMessageBox reopens
+            Sp2LocateAdminRect.Visibility = Visibility.Hidden;
+            Sp2LocateAdminIcon.Visibility = Visibility.Hidden;
+            Sp2LocateAdminText.Visibility = Visibility.Hidden;
+            Sp2LocateAdminButton.Visibility = Visibility.Hidden;
+
+            // Resets rows 0 to 17 to zero height. Each permission block in ShowMessageBox reopens
             // its own row at 60.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < 18; i++)
             {
                 AdminOptionsGrid.RowDefinitions.ElementAt(i).Height = new GridLength(0);
             }

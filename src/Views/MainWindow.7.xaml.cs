@@ -327,6 +327,7 @@ namespace UniversalDeviceApplication.Views
                                 "to an unreliable connection with the intended device.\n", "WARNING: Duplicate IP Address Found!");
                     }
                     Mouse.OverrideCursor = Cursors.Arrow;
+                    DevicesTabItem.IsEnabled = true;
                     return;
                 }
 
@@ -772,7 +773,7 @@ namespace UniversalDeviceApplication.Views
                 StatusTabItem.IsEnabled = false;
                 ToolsTabItem.IsEnabled = true;
                 // Discovery and version checks run again only after a session ends.
-                AutoDiscoveryTimer.Start();
+                if (AppSettingsAutoDiscoverInterval.SelectedIndex > 0) AutoDiscoveryTimer.Start();
                 VersionCheckTimer.Start();
                 IsViewOnlyConfig = false;
 

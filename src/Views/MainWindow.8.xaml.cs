@@ -54,7 +54,7 @@ namespace UniversalDeviceApplication.Views
             if (e.Source is TabControl)
             {
                 // this TabControl
-                if (StatusTabItem != null)
+                if (StatusTabItem != null && StatusTabItem.IsSelected)
                 {
                     if (StatusTreeViewSections.Items.Count > 0)
                     {

@@ -364,6 +364,12 @@ namespace UniversalDeviceApplication.Views
                         SP2ConfigFileName.Text = ViewModel.SP2ConfigFilePath;
                         BeginUpdateSP2ConfigButton.IsEnabled = true;
                     }
+                    else
+                    {
+                        SP2ConfigFileArea.Visibility = Visibility.Hidden;
+                        SP2ConfigFileName.Text = "";
+                        BeginUpdateSP2ConfigButton.IsEnabled = false;
+                    }
                 }
                 else
                 {

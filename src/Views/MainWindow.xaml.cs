@@ -331,7 +331,7 @@ namespace UniversalDeviceApplication.Views
                 Settings.Default.myDebugLevel = DebugLevelSetting.SelectedIndex;
                 // Saved last, so every value collected above is written in one save.
                 Settings.Default.Save();
-                Task.Delay(2000);
+                Task.Delay(2000).Wait();
             }
             catch (Exception ex)
             {
@@ -485,7 +485,7 @@ namespace UniversalDeviceApplication.Views
                         // Stopping and starting the timer restarts its interval, so the next
                         // automatic discovery is a full interval after the new device was added.
                         AutoDiscoveryTimer.Stop();
-                        AutoDiscoveryTimer.Start();
+                        if (AppSettingsAutoDiscoverInterval.SelectedIndex > 0) AutoDiscoveryTimer.Start();
                         // The layout is refreshed only for new devices. Known devices were updated
                         // in place above.
                         await RefreshSiteLayout();

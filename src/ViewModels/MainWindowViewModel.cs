@@ -254,7 +254,7 @@ namespace UniversalDeviceApplication.ViewModels
                         await SourceStream.ReadAsync(bytes, 0, (int)SourceStream.Length);
                     }
 
-                    ConfigFileString = Encoding.ASCII.GetString(bytes);
+                    ConfigFileString = Encoding.UTF8.GetString(bytes);
 
 
                     if (ConfigFileString.StartsWith("DeviceType"))
@@ -398,7 +398,7 @@ namespace UniversalDeviceApplication.ViewModels
                             await SourceStream.ReadAsync(bytes, 0, (int)SourceStream.Length);
                         }
 
-                        if (bytes.Length == 0)
+                        if (bytes.Length == 0 && File.Exists(SiteLayoutFile + ".BAK"))
                         {
                             File.Delete(SiteLayoutFile);
                             await Task.Delay(1000);
@@ -435,7 +435,7 @@ namespace UniversalDeviceApplication.ViewModels
                             }
                         }
 
-                        so = JsonConvert.DeserializeObject<SiteObject>(Encoding.ASCII.GetString(bytes));
+                        so = JsonConvert.DeserializeObject<SiteObject>(Encoding.UTF8.GetString(bytes));
 
                         var sorted = so.SiteObjects.OrderByDescending(obj => obj.IsFolder).ThenBy(obj => obj.Name);
                         if (sorted != null)
@@ -541,9 +541,10 @@ namespace UniversalDeviceApplication.ViewModels
                     IsSavingSiteLayout = false;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                IsSavingSiteLayout = false;
+                await ErrorFile.ErrorCollection(ex);
             }
 
         }
@@ -569,7 +570,7 @@ namespace UniversalDeviceApplication.ViewModels
                             await SourceStream.ReadAsync(bytes, 0, (int)SourceStream.Length);
                         }
 
-                        ObservableCollection<MultiSiteLayout> wslos = JsonConvert.DeserializeObject<ObservableCollection<MultiSiteLayout>>(Encoding.ASCII.GetString(bytes));
+                        ObservableCollection<MultiSiteLayout> wslos = JsonConvert.DeserializeObject<ObservableCollection<MultiSiteLayout>>(Encoding.UTF8.GetString(bytes));
 
                         var sorted = wslos.OrderBy(obj => obj.Name);
                         if (sorted != null)
@@ -761,7 +762,7 @@ namespace UniversalDeviceApplication.ViewModels
                     }
 
                     so = JsonConvert.DeserializeObject<SiteObject>(Encoding.ASCII.GetString(bytes));
-                    RetVal = true;
+                    RetVal = so != null;
                 }
             }
             catch (Exception)
@@ -2357,7 +2358,7 @@ namespace UniversalDeviceApplication.ViewModels
                     {
                         currentConfigData = new ObservableCollection<ConfigData>();
                     }
-                    currentConfigData.Add(JsonConvert.DeserializeObject<ConfigData>(Encoding.ASCII.GetString(bytes)));
+                    currentConfigData.Add(JsonConvert.DeserializeObject<ConfigData>(Encoding.UTF8.GetString(bytes)));
                 }
             }
             catch (Exception ex)
@@ -2365,11 +2366,11 @@ namespace UniversalDeviceApplication.ViewModels
                 ErrorFile.CaughtErrorMsg(ex);
             }
         }
-        public async Task<bool> IsLocked(FileInfo f)
+        public async Task<bool> IsLocked(FileInfo f, bool IsReadOnly = false)
         {
             try
             {
-                File.OpenWrite(f.FullName).Close();
+                (IsReadOnly ? File.OpenRead(f.FullName) : File.OpenWrite(f.FullName)).Close();
                 await Task.Yield();
                 return false;
             }
@@ -2393,7 +2394,7 @@ namespace UniversalDeviceApplication.ViewModels
                     if (File.Exists(jsonFile))
                     {
                         FileInfo f = new FileInfo(jsonFile);
-                        if (await IsLocked(f) == false)
+                        if (await IsLocked(f, true) == false)
                         {
                             byte[] bytes;
                             using (FileStream SourceStream = File.OpenRead(jsonFile))
@@ -2802,7 +2803,7 @@ namespace UniversalDeviceApplication.ViewModels
                                         FirmwareFilePath = "FILE-NOT-FOUND";
                                     }
                                 }
-                                else
+                                else if (FirmwareFilePath == Sp2UpdateFolder)
                                 {
                                     FirmwareFilePath = "TIMED-OUT";
                                 }
@@ -3874,6 +3875,7 @@ namespace UniversalDeviceApplication.ViewModels
         public void ConnectToNfcReader(string readername)
         {
             NfcCommObj.ConnectReader(readername);
+            NfcCommObj.OnNfcCardStatusChange -= NfcCommObj_OnNfcCardStatusChange;
             NfcCommObj.OnNfcCardStatusChange += NfcCommObj_OnNfcCardStatusChange;
         }
 

@@ -161,12 +161,23 @@ namespace UniversalDeviceApplication.Tests
         [Fact]
         public async Task LayoutIsLoadedWithFoldersFirst()
         {
-            File.WriteAllText(LayoutFile, Layout);
+            File.WriteAllText(LayoutFile, Layout.Replace("Wing", "Flügel Süd"));
 
             await session.ViewModel.LoadSiteLayout();
 
             Assert.Equal("HQ", session.ViewModel.SiteLayout.Single().Name);
-            Assert.Equal(new[] { "Wing", "Lobby" }, session.ViewModel.SiteLayout[0].SiteObjects.Select(o => o.Name));
+            Assert.Equal(new[] { "Flügel Süd", "Lobby" }, session.ViewModel.SiteLayout[0].SiteObjects.Select(o => o.Name));
+        }
+
+        [Fact]
+        public async Task SaveAfterAFailedSaveStillBacksUpTheLayout()
+        {
+            await session.ViewModel.SaveSiteLayout();
+            File.WriteAllText(LayoutFile, Layout);
+
+            await session.ViewModel.SaveSiteLayout();
+
+            Assert.Equal(Layout, File.ReadAllText(LayoutFile + ".BAK"));
         }
 
         [Fact]

@@ -106,6 +106,17 @@ namespace UniversalDeviceApplication.Tests
         }
 
         [Fact]
+        public async Task AccessControlTemplateIsBuiltWhileAnotherProgramReadsIt()
+        {
+            using (new FileStream(AppDomain.CurrentDomain.BaseDirectory + "NFC_AccessControl_DataTemplate.json", FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                await session.ViewModel.BuildNfcAccessControlTemplate();
+            }
+
+            Assert.Single(session.ViewModel.NfcConfigData);
+        }
+
+        [Fact]
         public async Task FirstRunRecordsTheInstalledVersion()
         {
             string versionFile = Path.Combine(dataFolder + "\\GUDA\\", "ver.txt");

@@ -704,7 +704,7 @@ namespace UniversalDeviceApplication.Views
 									ViewModel.currentStatusStatus.Clear();
 									if (ViewModel.currentStatusData[0].Status != null)
 									{
-										ViewModel.currentStatusStatus = new(ViewModel.currentStatusData[0].Status ?? new());
+										ViewModel.currentStatusStatus = new(ViewModel.currentStatusData[0].Status);
 										StatusListView.ItemsSource = ViewModel.currentStatusStatus;
 									}
 

@@ -255,10 +255,10 @@ namespace UniversalDeviceApplication.ViewModels
                 if (this._udpclient != null && this._udpclient.Client != null && this._multicastIPaddress != null && this._localIPaddress != null)
                 {
                     // Placeholder that EndReceive replaces with the sender's endpoint.
-                    var _messageReceived = new IPEndPoint(0, 0);
+                    var senderEndPoint = new IPEndPoint(0, 0);
                     byte[] buffer;
 
-                    buffer = _udpclient.EndReceive(ar, ref _messageReceived); // get the bytes sent to me within the ip and port constraints
+                    buffer = _udpclient.EndReceive(ar, ref senderEndPoint); // get the bytes sent to me within the ip and port constraints
                     _udpclient.BeginReceive(new AsyncCallback(ReceivedCallback), null);
                     UdpMessageReceived?.Invoke(this, new UdpMessageReceivedEventArgs { Buffer = buffer });
                 }

@@ -1390,7 +1390,7 @@ namespace UniversalDeviceApplication.ViewModels
 
         public bool ValidateTcpConnection()
         {
-            bool IsUserAuthenticated = true;
+            bool IsTcpConnected = true;
             try
             {
                 if(client != null)
@@ -1399,18 +1399,18 @@ namespace UniversalDeviceApplication.ViewModels
                     {
                         if (client.TcpClient.Connected == false)
                         {
-                            IsUserAuthenticated = false;
+                            IsTcpConnected = false;
                         }
 
                     }
                     else
                     {
-                        IsUserAuthenticated = false;
+                        IsTcpConnected = false;
                     }
                 }
                 else
                 {
-                    IsUserAuthenticated = false;
+                    IsTcpConnected = false;
                 }
             }
             catch (Exception ex)
@@ -1418,7 +1418,7 @@ namespace UniversalDeviceApplication.ViewModels
                 ErrorFile.ErrorCollection(ex);
             }
 
-            return IsUserAuthenticated;
+            return IsTcpConnected;
 
         }
 

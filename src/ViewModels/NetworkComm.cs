@@ -237,7 +237,7 @@ namespace UniversalDeviceApplication.ViewModels
                 discoveryPacket.PID = _PackIDValue;
 
                 //Assign a PacketType to differenciate actuall payload
-                discoveryPacket.P_TYPE = 2;
+                discoveryPacket.P_TYPE = (short)PacketTypes.DISCOVERY;
 
                 //Create a discoveryData object
                 if(discoveryPacket.P_DATA == null)
@@ -361,7 +361,7 @@ namespace UniversalDeviceApplication.ViewModels
 
                         AcknowledgePacket ackPacket = new AcknowledgePacket();
                         ackPacket.PID = recivedPacket.PID;
-                        ackPacket.P_TYPE = 1;
+                        ackPacket.P_TYPE = (short)PacketTypes.CMD_ACK;
 
                         string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(ackPacket);
 
@@ -752,30 +752,30 @@ namespace UniversalDeviceApplication.ViewModels
                 {
                     byte[] Payload;
                     AcknowledgePacket ackPacket = new AcknowledgePacket();
-                    ackPacket.P_TYPE = 1;
+                    ackPacket.P_TYPE = (short)PacketTypes.CMD_ACK;
                     switch (PacketType)
                     {
-                        case 4:
+                        case (short)PacketTypes.CONFIGURATION:
                             ConfigPacket TempConfigPacket = new ConfigPacket();
                             TempConfigPacket = JsonConvert.DeserializeObject<ConfigPacket>(JsonPacketString);
                             ackPacket.PID = TempConfigPacket.PID;
                             TempConfigPacket = null;
                             break;
-                        case 5:
+                        case (short)PacketTypes.STATUS:
 
                             StatusPacket TempStatusPacket = new StatusPacket();
                             TempStatusPacket = JsonConvert.DeserializeObject<StatusPacket>(JsonPacketString);
                             ackPacket.PID = TempStatusPacket.PID;
                             TempStatusPacket = null;
                             break;
-                        case 6:
+                        case (short)PacketTypes.COMMAND:
 
                             CommandPacket TempCommandPacket = new CommandPacket();
                             TempCommandPacket = JsonConvert.DeserializeObject<CommandPacket>(JsonPacketString);
                             ackPacket.PID = TempCommandPacket.PID;
                             TempStatusPacket = null;
                             break;
-                        case 8:
+                        case (short)PacketTypes.AUTH:
 
                             AuthPacket TempAuthPacket = new AuthPacket();
                             TempAuthPacket = JsonConvert.DeserializeObject<AuthPacket>(JsonPacketString);
@@ -783,7 +783,7 @@ namespace UniversalDeviceApplication.ViewModels
                             TempAuthPacket = null;
 
                             break;
-                        case 9:
+                        case (short)PacketTypes.KEY:
 
                             KeyPacket TempKeyPacket = new KeyPacket();
                             TempKeyPacket = JsonConvert.DeserializeObject<KeyPacket>(JsonPacketString);
@@ -791,7 +791,7 @@ namespace UniversalDeviceApplication.ViewModels
                             TempKeyPacket = null;
 
                             break;
-                        case 10:
+                        case (short)PacketTypes.MESSAGE:
 
                             MessagePacket TempMessagePacket = new MessagePacket();
                             TempMessagePacket = JsonConvert.DeserializeObject<MessagePacket>(JsonPacketString);
@@ -915,12 +915,12 @@ namespace UniversalDeviceApplication.ViewModels
                 commandDataSettings.UN = UserName;
                 commandDataSettings.PW = EncryptedPassword;
 
-                commandData.CMD = 4;
+                commandData.CMD = (ushort)CommandsCodes.CMD_LOGIN;
                 commandData.CMD_DATA = commandDataSettings;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -954,11 +954,11 @@ namespace UniversalDeviceApplication.ViewModels
                 CommandData commandData = new CommandData();
                 CommandPacket commandPacket = new CommandPacket();
 
-                commandData.CMD = 5;
+                commandData.CMD = (ushort)CommandsCodes.CMD_LOGOUT;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -995,12 +995,12 @@ namespace UniversalDeviceApplication.ViewModels
 
                 commandDataSettings.Reboot = true;
 
-                commandData.CMD = 1;
+                commandData.CMD = (ushort)CommandsCodes.CMD_REBOOT;
                 commandData.CMD_DATA = commandDataSettings;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -1041,12 +1041,12 @@ namespace UniversalDeviceApplication.ViewModels
                 //Set the enable value
                 commandDataSettings.Enable = true;
 
-                commandData.CMD = 3;
+                commandData.CMD = (ushort)CommandsCodes.CMD_ENABLE_DISABLE;
                 commandData.CMD_DATA = commandDataSettings;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -1087,12 +1087,12 @@ namespace UniversalDeviceApplication.ViewModels
                 commandDataSettings.UN = UserName;
                 commandDataSettings.PW = EncryptedPassword;
 
-                commandData.CMD = 2;
+                commandData.CMD = (ushort)CommandsCodes.CMD_SET_USERPASS;
                 commandData.CMD_DATA = commandDataSettings;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -1147,7 +1147,7 @@ namespace UniversalDeviceApplication.ViewModels
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -1188,12 +1188,12 @@ namespace UniversalDeviceApplication.ViewModels
 
                 commandDataSettings.Time = tstamp;
 
-                commandData.CMD = 7;
+                commandData.CMD = (ushort)CommandsCodes.CMD_SET_TIME;
                 commandData.CMD_DATA = commandDataSettings;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -1228,12 +1228,12 @@ namespace UniversalDeviceApplication.ViewModels
                 commandDataSettings.Region = LocalRegion;
                 commandDataSettings.Zone = LocalTimeZone;
 
-                commandData.CMD = 8;
+                commandData.CMD = (ushort)CommandsCodes.CMD_SET_TIMEZONE;
                 commandData.CMD_DATA = commandDataSettings;
 
                 _PackIDValue = _PackIDValue + 1;
                 commandPacket.PID = _PackIDValue;
-                commandPacket.P_TYPE = 6;
+                commandPacket.P_TYPE = (short)PacketTypes.COMMAND;
                 commandPacket.P_DATA = commandData;
 
                 string JsonOutString = Newtonsoft.Json.JsonConvert.SerializeObject(commandPacket);
@@ -1262,7 +1262,7 @@ namespace UniversalDeviceApplication.ViewModels
 
                 _PackIDValue = _PackIDValue + 1;
                 configPacket.PID = _PackIDValue;
-                configPacket.P_TYPE = 4;
+                configPacket.P_TYPE = (short)PacketTypes.CONFIGURATION;
                 configPacket.P_DATA = configData;
 
                 JsonSerializerSettings settings = new JsonSerializerSettings();

@@ -319,7 +319,6 @@ namespace UniversalDeviceApplication.ViewModels
             try
             {
                 int CountKey = 0;
-                int max = e.Buffer.Length;
 
                 int TempMsgLength = 0;
                 byte[] TempMsgByte = new byte[4];
@@ -986,8 +985,6 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
-                byte[] TempByteArray = Decode(this.EncryptionKey);
-
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1031,8 +1028,6 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
-                byte[] TempByteArray = Decode(this.EncryptionKey);
-
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1121,7 +1116,6 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
-                byte[] TempByteArray = Decode(this.EncryptionKey);
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1174,8 +1168,6 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
-                byte[] TempByteArray = Decode(this.EncryptionKey);
-
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1218,8 +1210,6 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
-                byte[] TempByteArray = Decode(this.EncryptionKey);
-
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1534,8 +1524,8 @@ namespace UniversalDeviceApplication.ViewModels
                     using (Stream fileStream = IsDownload ? new FileStream(this.UpdateFilePath, FileMode.Create, FileAccess.Write) : new FileStream(this.UpdateFilePath, FileMode.Open, FileAccess.Read))
                     {
                         //An upload reads the file and writes to the device, a download the other way
-                        Stream sourceStream = IsDownload ? (Stream)networkStream : fileStream;
-                        Stream targetStream = IsDownload ? fileStream : (Stream)networkStream;
+                        Stream sourceStream = IsDownload ? networkStream : fileStream;
+                        Stream targetStream = IsDownload ? fileStream : networkStream;
                         long total = IsDownload ? this.DownloadFileSize : fileStream.Length;
                         byte[] buffer = new byte[BUFFER_SIZE];
 

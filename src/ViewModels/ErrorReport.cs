@@ -84,7 +84,6 @@ namespace UniversalDeviceApplication.ViewModels
         /// <returns></returns>
         private DateTime IntitalErrorOccurence(int errorCode)
         {
-            DateTime FirstErrorOccurence = DateTime.Now;
             int InitialIndex = PastErrorCodes.FindIndex(err => err.ErrorCode == errorCode);
             return PastErrorCodes[InitialIndex].OccuredOn;
         }
@@ -107,7 +106,7 @@ namespace UniversalDeviceApplication.ViewModels
             }
 
             string release = "";
-            int n = 0;
+            int buildModifier = 0;
             ErrorOccurence ErrLog = new ErrorOccurence();
             ErrLog.ErrorCode = ex.HResult;
             ErrLog.OccuredOn = DateTime.Now;
@@ -142,11 +141,11 @@ namespace UniversalDeviceApplication.ViewModels
             }
             else if (ver.Revision > 100)
             {
-                n = 1;
+                buildModifier = 1;
                 release = " rc" + ver.Revision.ToString().Substring(1, 2).TrimStart(new char[] { '0' });
             }
             string currentVersion = ver.Major.ToString() + "." + ver.Minor.ToString() + "." +
-                    (ver.Build + n).ToString() + release;
+                    (ver.Build + buildModifier).ToString() + release;
 
 #if !DEBUG
             if (ErrorCount < 50)
@@ -181,7 +180,7 @@ namespace UniversalDeviceApplication.ViewModels
         public async void ForcedErrorMsg(string msg)
         {
             var ex = new Exception(msg);
-            int n = 0;
+            int buildModifier = 0;
             CurrentErrorMessages?.Add(ex);
             IsAppErrorLogged = true;
             string release = "";
@@ -192,11 +191,11 @@ namespace UniversalDeviceApplication.ViewModels
             }
             else if (ver.Revision > 100)
             {
-                n = 1;
+                buildModifier = 1;
                 release = " rc" + ver.Revision.ToString().Substring(1, 2).TrimStart(new char[] { '0' });
             }
             string currentVersion = ver.Major.ToString() + "." + ver.Minor.ToString() + "." +
-                    (ver.Build + n).ToString() + release;
+                    (ver.Build + buildModifier).ToString() + release;
 
             var cumulativeTime = DateTime.Now.Subtract(FirstErrorDateTime);
             if (cumulativeTime.TotalHours > 23)
@@ -323,12 +322,12 @@ namespace UniversalDeviceApplication.ViewModels
 
                 string folderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GUDA");
                 Directory.CreateDirectory(folderPath);
-                string[] errorLogFolders = Directory.GetFiles(folderPath);
-                if (errorLogFolders != null)
+                string[] errorLogFiles = Directory.GetFiles(folderPath);
+                if (errorLogFiles != null)
                 {
-                    foreach (string folder in errorLogFolders)
+                    foreach (string errorLogFile in errorLogFiles)
                     {
-                        FileInfo fi = new FileInfo(folder);
+                        FileInfo fi = new FileInfo(errorLogFile);
                         await Task.Delay(100);
                         if (fi.LastAccessTime < DateTime.Now.AddMonths(-3))
                         {

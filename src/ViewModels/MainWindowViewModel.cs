@@ -570,9 +570,9 @@ namespace UniversalDeviceApplication.ViewModels
                             await SourceStream.ReadAsync(bytes, 0, (int)SourceStream.Length);
                         }
 
-                        ObservableCollection<MultiSiteLayout> wslos = JsonConvert.DeserializeObject<ObservableCollection<MultiSiteLayout>>(Encoding.UTF8.GetString(bytes));
+                        ObservableCollection<MultiSiteLayout> loadedSiteLayouts = JsonConvert.DeserializeObject<ObservableCollection<MultiSiteLayout>>(Encoding.UTF8.GetString(bytes));
 
-                        var sorted = wslos.OrderBy(obj => obj.Name);
+                        var sorted = loadedSiteLayouts.OrderBy(obj => obj.Name);
                         if (sorted != null)
                         {
                             multiSiteLayouts = new ObservableCollection<MultiSiteLayout>(sorted);
@@ -1648,7 +1648,7 @@ namespace UniversalDeviceApplication.ViewModels
                     CDV_maxcolwidth5 = 0;
                     CDV_maxcolwidth6 = 0;
                 }
-                double strLen = 8.43;
+                double charWidth = 8.43;
 
                 if (ParentObject.IsFolder)
                 {
@@ -1670,29 +1670,29 @@ namespace UniversalDeviceApplication.ViewModels
                     {
                         if (child.IsFolder == false)
                         {
-                            if (child.Name.Length * strLen > CDV_maxcolwidth1)
+                            if (child.Name.Length * charWidth > CDV_maxcolwidth1)
                             {
-                                CDV_maxcolwidth1 = child.Name.Length * strLen;
+                                CDV_maxcolwidth1 = child.Name.Length * charWidth;
                             }
-                            if (child.Hostname != null && child.Hostname.Length * strLen > CDV_maxcolwidth2)
+                            if (child.Hostname != null && child.Hostname.Length * charWidth > CDV_maxcolwidth2)
                             {
-                                CDV_maxcolwidth2 = child.Hostname.Length * strLen;
+                                CDV_maxcolwidth2 = child.Hostname.Length * charWidth;
                             }
-                            if (child.Model != null && child.Model.Length * (strLen + 5) > CDV_maxcolwidth3)
+                            if (child.Model != null && child.Model.Length * (charWidth + 5) > CDV_maxcolwidth3)
                             {
-                                CDV_maxcolwidth3 = child.Model.Length * (strLen + 5);
+                                CDV_maxcolwidth3 = child.Model.Length * (charWidth + 5);
                             }
-                            if (child.MAC != null && child.MAC.Length * strLen > CDV_maxcolwidth4)
+                            if (child.MAC != null && child.MAC.Length * charWidth > CDV_maxcolwidth4)
                             {
-                                CDV_maxcolwidth4 = child.MAC.Length * strLen;
+                                CDV_maxcolwidth4 = child.MAC.Length * charWidth;
                             }
-                            if (child.IPaddress != null && child.IPaddress.Length * strLen > CDV_maxcolwidth5)
+                            if (child.IPaddress != null && child.IPaddress.Length * charWidth > CDV_maxcolwidth5)
                             {
-                                CDV_maxcolwidth5 = child.IPaddress.Length * strLen;
+                                CDV_maxcolwidth5 = child.IPaddress.Length * charWidth;
                             }
-                            if (child.FirmwareVersion != null && child.FirmwareVersion.Length * strLen > CDV_maxcolwidth6)
+                            if (child.FirmwareVersion != null && child.FirmwareVersion.Length * charWidth > CDV_maxcolwidth6)
                             {
-                                CDV_maxcolwidth6 = child.FirmwareVersion.Length * strLen;
+                                CDV_maxcolwidth6 = child.FirmwareVersion.Length * charWidth;
                             }
                         }
                     }
@@ -1797,35 +1797,35 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
-                double strLen = 8.43;
+                double charWidth = 8.43;
 
                 foreach (SiteObject child in FlatListOfDevices)
                 {
                     if (child.IsFolder == false)
                     {
-                        if (child.Name.Length * strLen > CDV_maxcolwidth1)
+                        if (child.Name.Length * charWidth > CDV_maxcolwidth1)
                         {
-                            CDV_maxcolwidth1 = child.Name.Length * strLen;
+                            CDV_maxcolwidth1 = child.Name.Length * charWidth;
                         }
-                        if (child.Hostname != null && child.Hostname.Length * strLen > CDV_maxcolwidth2)
+                        if (child.Hostname != null && child.Hostname.Length * charWidth > CDV_maxcolwidth2)
                         {
-                            CDV_maxcolwidth2 = child.Hostname.Length * strLen;
+                            CDV_maxcolwidth2 = child.Hostname.Length * charWidth;
                         }
-                        if (child.Model != null && child.Model.Length * (strLen + 5) > CDV_maxcolwidth3)
+                        if (child.Model != null && child.Model.Length * (charWidth + 5) > CDV_maxcolwidth3)
                         {
-                            CDV_maxcolwidth3 = child.Model.Length * (strLen + 5);
+                            CDV_maxcolwidth3 = child.Model.Length * (charWidth + 5);
                         }
-                        if (child.MAC != null && child.MAC.Length * strLen > CDV_maxcolwidth4)
+                        if (child.MAC != null && child.MAC.Length * charWidth > CDV_maxcolwidth4)
                         {
-                            CDV_maxcolwidth4 = child.MAC.Length * strLen;
+                            CDV_maxcolwidth4 = child.MAC.Length * charWidth;
                         }
-                        if (child.IPaddress != null && child.IPaddress.Length * strLen > CDV_maxcolwidth5)
+                        if (child.IPaddress != null && child.IPaddress.Length * charWidth > CDV_maxcolwidth5)
                         {
-                            CDV_maxcolwidth5 = child.IPaddress.Length * strLen;
+                            CDV_maxcolwidth5 = child.IPaddress.Length * charWidth;
                         }
-                        if (child.FirmwareVersion != null && child.FirmwareVersion.Length * strLen > CDV_maxcolwidth6)
+                        if (child.FirmwareVersion != null && child.FirmwareVersion.Length * charWidth > CDV_maxcolwidth6)
                         {
-                            CDV_maxcolwidth6 = child.FirmwareVersion.Length * strLen;
+                            CDV_maxcolwidth6 = child.FirmwareVersion.Length * charWidth;
                         }
                     }
                 }
@@ -1894,7 +1894,7 @@ namespace UniversalDeviceApplication.ViewModels
                 bool WasRenamed = false;
                 int CurrentObjectIndex = 0;
                 int NewObjectIndex = 0;
-                int easycounter = 0;
+                int siteObjectIndex = 0;
 
                 foreach (SiteObject CurrentSiteObject in siteObjects)
                 {
@@ -2002,7 +2002,7 @@ namespace UniversalDeviceApplication.ViewModels
                                 CurrentSiteObject.SiteObjects = null;
                                 if (WasRenamed == true)
                                 {
-                                    CurrentObjectIndex = easycounter;
+                                    CurrentObjectIndex = siteObjectIndex;
                                     if (CurrentSiteObject.SiteObjects != null)
                                     {
                                         foreach (SiteObject child in CurrentSiteObject.SiteObjects)
@@ -2111,7 +2111,7 @@ namespace UniversalDeviceApplication.ViewModels
                             }
                         }
                     }
-                    easycounter++;
+                    siteObjectIndex++;
                 }
             }
             catch (Exception ex)
@@ -3772,7 +3772,7 @@ namespace UniversalDeviceApplication.ViewModels
             try
             {
                 string strBeta = "";
-                int strIncrement = 0;
+                int buildIncrement = 0;
                 //Populate version string
                 Version version = typeof(ErrorReport).Assembly.GetName().Version;
                 if (version.Revision > 0 && version.Revision < 101)
@@ -3783,15 +3783,15 @@ namespace UniversalDeviceApplication.ViewModels
                 {
                     if (version.Revision > 100)
                     {
-                        strIncrement = 1;
+                        buildIncrement = 1;
                         strBeta = " rc" + version.Revision.ToString().Substring(1, 2).TrimStart(new Char[] { '0' });
                     }
                 }
-                string myVersion = version.Major.ToString() + "." + version.Minor.ToString() + "." + (version.Build + strIncrement).ToString() + strBeta;
+                string myVersion = version.Major.ToString() + "." + version.Minor.ToString() + "." + (version.Build + buildIncrement).ToString() + strBeta;
 
 
                 string strLastKnownVersion = "";
-                string strVersion = version.Major.ToString() + version.Minor.ToString("D3") + (version.Build + strIncrement).ToString("D3") + version.Revision.ToString("D3");
+                string strVersion = version.Major.ToString() + version.Minor.ToString("D3") + (version.Build + buildIncrement).ToString("D3") + version.Revision.ToString("D3");
                 long lngVersion = Convert.ToInt64(strVersion);
 
 
@@ -3799,19 +3799,19 @@ namespace UniversalDeviceApplication.ViewModels
                 const string strFilename = "ver.txt";
                 string strSubdir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\GUDA\\";
                 System.IO.Directory.CreateDirectory(strSubdir);
-                string LogFile = System.IO.Path.Combine(strSubdir, strFilename);
-                if (System.IO.File.Exists(LogFile))
+                string VersionFile = System.IO.Path.Combine(strSubdir, strFilename);
+                if (System.IO.File.Exists(VersionFile))
                 {
-                    using (StreamReader srr = new StreamReader(LogFile))
+                    using (StreamReader srr = new StreamReader(VersionFile))
                     {
                         strLastKnownVersion = srr.ReadLine();
                     }
                     await Task.Delay(1000);
                     if ((strLastKnownVersion != "") && (lngVersion > Convert.ToInt64(strLastKnownVersion)))
                     {
-                        File.Delete(LogFile);
+                        File.Delete(VersionFile);
                         await Task.Delay(1000);
-                        using (StreamWriter sw = new StreamWriter(LogFile, true))
+                        using (StreamWriter sw = new StreamWriter(VersionFile, true))
                         {
                             await sw.WriteLineAsync(strVersion);
                             await sw.FlushAsync();
@@ -3825,7 +3825,7 @@ namespace UniversalDeviceApplication.ViewModels
                 }
                 else
                 {
-                    using (StreamWriter sw = new StreamWriter(LogFile, true))
+                    using (StreamWriter sw = new StreamWriter(VersionFile, true))
                     {
                         await sw.WriteLineAsync(strVersion);
                         await sw.FlushAsync();
@@ -3846,7 +3846,7 @@ namespace UniversalDeviceApplication.ViewModels
         public void LogMessage(string msg)
         {
             string strBeta = "";
-            int strIncrement = 0;
+            int buildIncrement = 0;
             //Populate version string
             Version version = typeof(ErrorReport).Assembly.GetName().Version;
             if (version.Revision > 0 && version.Revision < 101)
@@ -3857,11 +3857,11 @@ namespace UniversalDeviceApplication.ViewModels
             {
                 if (version.Revision > 100)
                 {
-                    strIncrement = 1;
+                    buildIncrement = 1;
                     strBeta = " rc" + version.Revision.ToString().Substring(1, 2).TrimStart(new Char[] { '0' });
                 }
             }
-            string myVersion = version.Major.ToString() + "." + version.Minor.ToString() + "." + (version.Build + strIncrement).ToString() + strBeta;
+            string myVersion = version.Major.ToString() + "." + version.Minor.ToString() + "." + (version.Build + buildIncrement).ToString() + strBeta;
 
             Log.Logger = new LoggerConfiguration().WriteTo.Seq("https://applogger.example/").CreateLogger();
             Log.Warning("Application: {Application} || Version: {Version} || User: {UserName} || Machine: {MachineName} || Geo: {GeoLocation} || Message: {Msg}", "GUDA", myVersion, Environment.UserName, Environment.MachineName, Settings.Default.myGeoLocation, msg);

@@ -2145,7 +2145,7 @@ namespace UniversalDeviceApplication.ViewModels
                         case 5:
                             UpperThresHoldTime = 905;
                             break;
-                        case 0:
+                        case (int)Views.DEVICE_DISCOVERY.DISABLED:
                             break;
                         default:
                             UpperThresHoldTime = 35;
@@ -3284,19 +3284,19 @@ namespace UniversalDeviceApplication.ViewModels
 
                             switch (DeviceDisplayName)
                             {
-                                case 0:
+                                case Views.DEVICE_NAME_DISPLAY.SHOW_NAME:
                                     discoveryReplyData.DeviceNameLine1 = discoveryReplyData.Name;
                                     discoveryReplyData.DeviceNameLine2 = "";
                                     break;
-                                case 1:
+                                case Views.DEVICE_NAME_DISPLAY.SHOW_HOSTNAME:
                                     discoveryReplyData.DeviceNameLine1 = discoveryReplyData.Hostname;
                                     discoveryReplyData.DeviceNameLine2 = "";
                                     break;
-                                case 2:
+                                case Views.DEVICE_NAME_DISPLAY.SHOW_NAME_AND_HOSTNAME:
                                     discoveryReplyData.DeviceNameLine1 = discoveryReplyData.Name;
                                     discoveryReplyData.DeviceNameLine2 = discoveryReplyData.Hostname;
                                     break;
-                                case 3:
+                                case Views.DEVICE_NAME_DISPLAY.SHOW_HOSTNAME_AND_NAME:
                                     discoveryReplyData.DeviceNameLine1 = discoveryReplyData.Hostname;
                                     discoveryReplyData.DeviceNameLine2 = discoveryReplyData.Name;
                                     break;

@@ -107,7 +107,7 @@ namespace UniversalDeviceApplication.Views
         {
             try
             {            
-                string tempstring = "";
+                string versionSuffix = "";
                 Version ThisAppVersion = Assembly.GetExecutingAssembly().GetName().Version;
 
                 // revision contains either the whole number for rc release or two digits from 00-99 for beta release
@@ -115,17 +115,17 @@ namespace UniversalDeviceApplication.Views
                 {
                     if (ThisAppVersion.Revision > 100)
                     {
-                        tempstring = " rc" + ThisAppVersion.Revision.ToString().Substring(1, 2).TrimStart('0');
+                        versionSuffix = " rc" + ThisAppVersion.Revision.ToString().Substring(1, 2).TrimStart('0');
                     }
                     else
                     {
-                        tempstring = "." + ThisAppVersion.Revision.ToString() + " BETA";
+                        versionSuffix = "." + ThisAppVersion.Revision.ToString() + " BETA";
                     }
                 }
                 // Returns at once; the position arrives later through the watcher event and is
                 // written to the in-memory setting then.
                 GetLongLat();
-                string public_version_string = ThisAppVersion.Major.ToString() + "." + ThisAppVersion.Minor.ToString() + "." + ThisAppVersion.Build.ToString() + tempstring;
+                string public_version_string = ThisAppVersion.Major.ToString() + "." + ThisAppVersion.Minor.ToString() + "." + ThisAppVersion.Build.ToString() + versionSuffix;
                 this.Title = Title + " (Version: " + public_version_string + ")";
 
                 // Uses the same split as above, so the badge shows for revisions 1 to 100,
@@ -138,17 +138,17 @@ namespace UniversalDeviceApplication.Views
                 if (ViewModel.SelectedDeviceSiteObj.SiteObjects != null)
                 {
                     // Only devices, not folders, are listed and counted.
-                    ObservableCollection<SiteObject> tempOC = new ObservableCollection<SiteObject>(ViewModel.SelectedDeviceSiteObj.SiteObjects.Where(so => so.IsFolder == false));
+                    ObservableCollection<SiteObject> folderDevices = new ObservableCollection<SiteObject>(ViewModel.SelectedDeviceSiteObj.SiteObjects.Where(so => so.IsFolder == false));
                     SelectedSiteObjectList.ItemsSource = null;
-                    ViewModel.SelectedSiteObjects = new ObservableCollection<SiteObject>(tempOC);
+                    ViewModel.SelectedSiteObjects = new ObservableCollection<SiteObject>(folderDevices);
                     SelectedSiteObjectList.ItemsSource = ViewModel.SelectedDeviceSiteObj.SiteObjects.Where(so => so.IsFolder == false);
-                    int numDevices = tempOC.Count;
+                    int numDevices = folderDevices.Count;
                     if (numDevices == 1) SiteObjectsListFolderName.Text = ViewModel.SelectedDeviceSiteObj.Name + " [" + numDevices.ToString() + " device]";
                     else SiteObjectsListFolderName.Text = ViewModel.SelectedDeviceSiteObj.Name + " [" + numDevices.ToString() + " devices]";
                     // ViewModel.SelectedSiteObjects holds its own copy, so Clear leaves it as it is.
                     // The list keeps showing the query bound above.
-                    tempOC.Clear();
-                    tempOC = null;
+                    folderDevices.Clear();
+                    folderDevices = null;
                 }
 
                 // restore app settings defaults

@@ -77,28 +77,28 @@ namespace UniversalDeviceApplication.Views
                     ConnectionTimer.IsEnabled = true;
                 }
 
-                string DtabText = "";
+                string DeviceTabText = "";
 
                 // DeviceDisplayName picks the tab caption: 0 name, 1 hostname, 2 "name -
                 // hostname", 3 "hostname - name". Any other value leaves both captions empty.
                 switch (ViewModel.DeviceDisplayName)
                 {
                     case 0:
-                        DtabText = activeDevice.Name;
+                        DeviceTabText = activeDevice.Name;
                         break;
                     case 1:
-                        DtabText = activeDevice.Hostname;
+                        DeviceTabText = activeDevice.Hostname;
                         break;
                     case 2:
-                        DtabText = activeDevice.Name + " - " + activeDevice.Hostname;
+                        DeviceTabText = activeDevice.Name + " - " + activeDevice.Hostname;
                         break;
                     case 3:
-                        DtabText = activeDevice.Hostname + " - " + activeDevice.Name;
+                        DeviceTabText = activeDevice.Hostname + " - " + activeDevice.Name;
                         break;
                 }
 
-                UnitDescriptionTabText1.Text = DtabText;
-                UnitDescriptionTabText2.Text = DtabText;
+                UnitDescriptionTabText1.Text = DeviceTabText;
+                UnitDescriptionTabText2.Text = DeviceTabText;
 
                 // The selected section's title and parent title are captured here, before
                 // ItemsSource is cleared, because unbinding the tree drops its selection.
@@ -246,11 +246,11 @@ namespace UniversalDeviceApplication.Views
                         await Task.Delay(2000);
 
                         string newPath = System.AppDomain.CurrentDomain.BaseDirectory + "NFC_AccessControl_DataTemplate.json";
-                        FileInfo checkFIle = new FileInfo(newPath);
+                        FileInfo checkFile = new FileInfo(newPath);
                         // The file is deleted and rewritten only when no other process holds it.
                         // Otherwise the old template stays and the failure is both logged and
                         // shown in the status bar.
-                        if ((await ViewModel.IsLocked(checkFIle)) == false)
+                        if ((await ViewModel.IsLocked(checkFile)) == false)
                         {
                             File.Delete(newPath);
                             await ViewModel.SaveConfigLocally(newPath, configData.FeatureAccess, true);

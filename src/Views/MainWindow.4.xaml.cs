@@ -334,7 +334,7 @@ namespace UniversalDeviceApplication.Views
 				// from now.
 				switch (AppSettingsAutoDiscoverInterval.SelectedIndex)
 				{
-					case 0:
+					case (int)DEVICE_DISCOVERY.DISABLED:
 						break;
 					case 1:
 						AutoDiscoveryTimer.Interval = new TimeSpan(0, 0, 30);

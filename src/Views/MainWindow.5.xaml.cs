@@ -83,16 +83,16 @@ namespace UniversalDeviceApplication.Views
                 // hostname", 3 "hostname - name". Any other value leaves both captions empty.
                 switch (ViewModel.DeviceDisplayName)
                 {
-                    case 0:
+                    case DEVICE_NAME_DISPLAY.SHOW_NAME:
                         DeviceTabText = activeDevice.Name;
                         break;
-                    case 1:
+                    case DEVICE_NAME_DISPLAY.SHOW_HOSTNAME:
                         DeviceTabText = activeDevice.Hostname;
                         break;
-                    case 2:
+                    case DEVICE_NAME_DISPLAY.SHOW_NAME_AND_HOSTNAME:
                         DeviceTabText = activeDevice.Name + " - " + activeDevice.Hostname;
                         break;
-                    case 3:
+                    case DEVICE_NAME_DISPLAY.SHOW_HOSTNAME_AND_NAME:
                         DeviceTabText = activeDevice.Hostname + " - " + activeDevice.Name;
                         break;
                 }

@@ -66,8 +66,7 @@ namespace UniversalDeviceApplication.Views
 					{
 						if (ViewModel.IsTransparentFoldersEnabled == true)
 						{
-							int r = await AreThereDevices2UpdateNeverSkipped(sObj);
-							result += r;
+							result += await AreThereDevices2UpdateNeverSkipped(sObj);
 						}
 					}
 				}
@@ -100,8 +99,7 @@ namespace UniversalDeviceApplication.Views
 					{
 						if (ViewModel.IsTransparentFoldersEnabled == true)
 						{
-							int r = await AreThereDevices2UpdateSkipped(sObj);
-							result += r;
+							result += await AreThereDevices2UpdateSkipped(sObj);
 						}
 					}
 				}
@@ -217,11 +215,11 @@ namespace UniversalDeviceApplication.Views
 			{
 				if (IpAddressConnectionRequest != "0.0.0.0")
 				{
-					string s = IpAddressConnectionRequest;
+					string requestedIpAddress = IpAddressConnectionRequest;
 					// Reset the request before dispatching it so a later tick doesn't connect to
 					// the same address again.
 					IpAddressConnectionRequest = "0.0.0.0";
-					await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new HandleConnect2IpAddressDelegate(HandleConnect2IpAddress), s);
+					await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new HandleConnect2IpAddressDelegate(HandleConnect2IpAddress), requestedIpAddress);
 				}
 
 				if (AllowAppUpdateChecking.IsChecked == true)
@@ -444,7 +442,7 @@ namespace UniversalDeviceApplication.Views
 					{  // check for inactive config UI interface
 						// Logout happens after 150 s of inactivity, so the countdown is 150 minus
 						// idle time, e.g. 125 s idle shows 25 seconds.
-						InactiveUserTextMessage.Text = "No user activity has been detected for over 2 minutes.\n\nYou will be logged out automatically in " + (Math.Round((150 - (double)CurrentUserAct.TotalSeconds), 0)).ToString() + " seconds!\n\nClick the Cancel Logout button to remain connected to this device.";
+						InactiveUserTextMessage.Text = "No user activity has been detected for over 2 minutes.\n\nYou will be logged out automatically in " + (Math.Round((150 - CurrentUserAct.TotalSeconds), 0)).ToString() + " seconds!\n\nClick the Cancel Logout button to remain connected to this device.";
 						InactiveUserLogoutDialog.IsOpen = true;
 						if (CurrentUserAct.TotalSeconds > 150)
 						{

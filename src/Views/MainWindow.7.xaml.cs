@@ -186,7 +186,6 @@ namespace UniversalDeviceApplication.Views
                         IsDiscoveringDevices = true;
                         DeviceDiscoveryTimeout.IsEnabled = true;
 
-                        var isRead = (ViewModel.StatusBarMessage != null);
                         ViewModel.StatusBarMessage = "Contacting devices and refreshing the site layout...";
                         await UpdateDeviceList();
                     }

@@ -463,7 +463,7 @@ namespace UniversalDeviceApplication.Views
                     ViewModel.StatusBarMessage = "Sending Speaker Calibration command to " + ViewModel.SelectedDeviceSiteObj.Name + "...";
                     // Each calibration variant sends its own code: 14 for this one, 15 for [A], 16
                     // for [B].
-                    await Sp2SpeakerCalibration(14);
+                    await Sp2SpeakerCalibration((ushort)Models.CommandsCodes.CMD_SPEAKERCALIBRATION);
                 }
             }
             catch (Exception ex)
@@ -481,7 +481,7 @@ namespace UniversalDeviceApplication.Views
                 if (await this.ShowMessageAsync("Speaker Calibration [A] Confirmation", "The " + ViewModel.SelectedDeviceSiteObj.Name + " device is about to receive a command to calibrate the speaker.  Click OK to initiate the Speaker Calibration [A] process now.", MessageDialogStyle.AffirmativeAndNegative) == MessageDialogResult.Affirmative)
                 {
                     ViewModel.StatusBarMessage = "Sending Speaker Calibration [A] command to " + ViewModel.SelectedDeviceSiteObj.Name + "...";
-                    await Sp2SpeakerCalibration(15);
+                    await Sp2SpeakerCalibration((ushort)Models.CommandsCodes.CMD_SPEAKERCALIBRATION_A);
                 }
             }
             catch (Exception ex)
@@ -499,7 +499,7 @@ namespace UniversalDeviceApplication.Views
                 if (await this.ShowMessageAsync("Speaker Calibration [B] Confirmation", "The " + ViewModel.SelectedDeviceSiteObj.Name + " device is about to receive a command to calibrate the speaker.  Click OK to initiate the Speaker Calibration [B] process now.", MessageDialogStyle.AffirmativeAndNegative) == MessageDialogResult.Affirmative)
                 {
                     ViewModel.StatusBarMessage = "Sending Speaker Calibration [B] command to " + ViewModel.SelectedDeviceSiteObj.Name + "...";
-                    await Sp2SpeakerCalibration(16);
+                    await Sp2SpeakerCalibration((ushort)Models.CommandsCodes.CMD_SPEAKERCALIBRATION_B);
                 }
             }
             catch (Exception ex)

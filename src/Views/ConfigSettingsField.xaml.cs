@@ -446,8 +446,8 @@ namespace UniversalDeviceApplication.Views
             {
                 // The match is case-insensitive. An unanchored pattern such as \d+ also accepts
                 // "a1". An invalid pattern throws ArgumentException here.
-                Regex v_Reg = new Regex(ValidateSetting, RegexOptions.Compiled | RegexOptions.IgnoreCase);
-                if (v_Reg.IsMatch(t.Text))
+                Regex validationRegex = new Regex(ValidateSetting, RegexOptions.Compiled | RegexOptions.IgnoreCase);
+                if (validationRegex.IsMatch(t.Text))
                 {
                     //Returned Matched
                     IsValidDataSetting = true;
@@ -526,15 +526,15 @@ namespace UniversalDeviceApplication.Views
         }
         private void ucValue10b_LostFocus(object sender, RoutedEventArgs e)
         {
-            int byteTemp = 0;
+            int dayMask = 0;
             // "12:00 PM" is the stored time when no time is picked.
-            string strTemp = "12:00 PM";
+            string timeText = "12:00 PM";
 
             foreach (DayOfTheWeek day in ucValue10a.SelectedItems)
             {
                 // Each day holds a distinct bit, so the sum equals a bitwise OR. All seven days
                 // give 127.
-                byteTemp = byteTemp + day.DayValue;
+                dayMask = dayMask + day.DayValue;
             }
 
             if (ucValue10b.SelectedDateTime.HasValue)
@@ -547,13 +547,13 @@ namespace UniversalDeviceApplication.Views
                         {
                             // Written in the "h:mm AM/PM" shape the load parser reads, whatever the
                             // current culture.
-                            strTemp = ucValue10b.SelectedDateTime.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
+                            timeText = ucValue10b.SelectedDateTime.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
                         }
                     }
                 }
             }
             // Example: Monday and Friday (2 + 32) at 7:30 AM gives "34, 7:30 AM".
-            ValueSetting = byteTemp.ToString() + ", " + strTemp;
+            ValueSetting = dayMask.ToString() + ", " + timeText;
         }
         private void ucValue11_LostFocus(object sender, RoutedEventArgs e)
         {
@@ -562,12 +562,12 @@ namespace UniversalDeviceApplication.Views
         }
         private void ucValue10a_LostFocus(object sender, RoutedEventArgs e)
         {
-            int byteTemp = 0;
-            string strTemp = "12:00 PM";
+            int dayMask = 0;
+            string timeText = "12:00 PM";
 
             foreach (DayOfTheWeek day in ucValue10a.SelectedItems)
             {
-                byteTemp = byteTemp + day.DayValue;
+                dayMask = dayMask + day.DayValue;
             }
 
             if (ucValue10b.SelectedDateTime.HasValue)
@@ -578,14 +578,14 @@ namespace UniversalDeviceApplication.Views
                     {
                         if (ucValue10b.SelectedDateTime.HasValue)
                         {
-                            strTemp = ucValue10b.SelectedDateTime.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
+                            timeText = ucValue10b.SelectedDateTime.Value.ToString("h:mm tt", CultureInfo.InvariantCulture);
                         }
                     }
                 }
             }
             // Both the day list and the time picker write the combined value, so losing focus on
             // either one saves both parts.
-            ValueSetting = byteTemp.ToString() + ", " + strTemp;
+            ValueSetting = dayMask.ToString() + ", " + timeText;
         }
 
         #endregion

@@ -139,10 +139,10 @@ namespace UniversalDeviceApplication.Views
                         // removed device. A null container is skipped.
                         if (i == ViewModel.SelectedDeviceSiteObj.SiteObjectID)
                         {
-                            TreeViewItem container11 = SiteLayoutTreeView.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
-                            if (container11 != null)
+                            TreeViewItem siteTreeRootContainer = SiteLayoutTreeView.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
+                            if (siteTreeRootContainer != null)
                             {
-                                container11.Focus();
+                                siteTreeRootContainer.Focus();
                             }
                         }
                     }
@@ -311,12 +311,12 @@ namespace UniversalDeviceApplication.Views
                         }
 
                         // To refresh the list width correctly, find the current list element width...
-                        ListViewItem container22 = SelectedSiteObjectList.ItemContainerGenerator.ContainerFromIndex(0) as ListViewItem;
+                        ListViewItem firstDeviceContainer = SelectedSiteObjectList.ItemContainerGenerator.ContainerFromIndex(0) as ListViewItem;
                         // The container is null when the first row has not been generated yet. In
                         // that case the width-based refresh is skipped.
-                        if (container22 != null)
+                        if (firstDeviceContainer != null)
                         {
-                            CurrentDeviceListItemWidth = container22.ActualWidth;
+                            CurrentDeviceListItemWidth = firstDeviceContainer.ActualWidth;
                             // Execute the Refresh Device List method...
                             await this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new RefreshDeviceListDelegate(this.RefreshDeviceList), CurrentDeviceListItemWidth);
                         }
@@ -618,11 +618,11 @@ namespace UniversalDeviceApplication.Views
                 // the selection handler.
                 if (NfcConfigTreeViewSections.Items.Count > 0 && IsNfcTemplateLoaded == false)
                 {
-                    TreeViewItem container1 = NfcConfigTreeViewSections.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
-                    if (container1 != null)
+                    TreeViewItem firstSectionContainer = NfcConfigTreeViewSections.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
+                    if (firstSectionContainer != null)
                     {
-                        container1.Focus();
-                        container1.IsSelected = true;
+                        firstSectionContainer.Focus();
+                        firstSectionContainer.IsSelected = true;
                     }
 
                     // Before activating and Native-States, make sure that the current NFC config packet is valid...

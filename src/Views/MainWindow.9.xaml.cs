@@ -694,10 +694,10 @@ namespace UniversalDeviceApplication.Views
 
                                 // The container can be null right after ItemsSource is set. In
                                 // that case no width is captured and no refresh is queued.
-                                ListViewItem myItem2 = SelectedSiteObjectList.ItemContainerGenerator.ContainerFromIndex(0) as ListViewItem;
-                                if (myItem2 != null)
+                                ListViewItem firstDeviceItem = SelectedSiteObjectList.ItemContainerGenerator.ContainerFromIndex(0) as ListViewItem;
+                                if (firstDeviceItem != null)
                                 {
-                                    CurrentDeviceListItemWidth = myItem2.ActualWidth;
+                                    CurrentDeviceListItemWidth = firstDeviceItem.ActualWidth;
                                     await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new RefreshDeviceListDelegate(RefreshDeviceList), new object[] { CurrentDeviceListItemWidth });
                                 }
 

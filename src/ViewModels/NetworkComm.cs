@@ -985,6 +985,8 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
+                byte[] TempByteArray = Decode(this.EncryptionKey);
+
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1028,6 +1030,8 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
+                byte[] TempByteArray = Decode(this.EncryptionKey);
+
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1116,6 +1120,7 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
+                byte[] TempByteArray = Decode(this.EncryptionKey);
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1168,6 +1173,8 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
+                byte[] TempByteArray = Decode(this.EncryptionKey);
+
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();
@@ -1210,6 +1217,8 @@ namespace UniversalDeviceApplication.ViewModels
         {
             try
             {
+                byte[] TempByteArray = Decode(this.EncryptionKey);
+
                 byte[] Payload;
                 CommandDataSettings commandDataSettings = new CommandDataSettings();
                 CommandData commandData = new CommandData();

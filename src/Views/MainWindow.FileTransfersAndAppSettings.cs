@@ -420,7 +420,7 @@ namespace UniversalDeviceApplication.Views
                 // Awaiting BeginInvoke completes when the delegate returns. Because
                 // BeginSP2ConfigUpdate is async void, that happens at its first incomplete await,
                 // not when the update finishes.
-                await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new BeginSP2ConfigUpdateDelegate(BeginSP2ConfigUpdate), new object[] { });
+                await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new BeginSP2ConfigUpdateDelegate(BeginSP2ConfigUpdate));
 
             }
         }
@@ -698,7 +698,7 @@ namespace UniversalDeviceApplication.Views
                                 if (firstDeviceItem != null)
                                 {
                                     CurrentDeviceListItemWidth = firstDeviceItem.ActualWidth;
-                                    await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new RefreshDeviceListDelegate(RefreshDeviceList), new object[] { CurrentDeviceListItemWidth });
+                                    await Dispatcher.BeginInvoke(DispatcherPriority.Normal, new RefreshDeviceListDelegate(RefreshDeviceList), CurrentDeviceListItemWidth);
                                 }
 
                                 await UpdateWindowElements();

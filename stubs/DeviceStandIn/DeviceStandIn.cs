@@ -247,7 +247,11 @@ namespace DeviceStandIn
                 byte[] bytes = file.ToArray();
                 if (bytes.Length == data.Size && bytes.Sum(b => (long)b) == data.CSUM)
                 {
-                    File.WriteAllBytes(Path.Combine(Settings.FilesFolder, "received-" + cmd + ".bin"), bytes);
+                    // Written under another name and moved, so that it appears only whole.
+                    string received = Path.Combine(Settings.FilesFolder, "received-" + cmd + ".bin");
+                    File.WriteAllBytes(received + ".part", bytes);
+                    File.Delete(received);
+                    File.Move(received + ".part", received);
                 }
             }
         }
